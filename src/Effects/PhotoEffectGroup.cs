@@ -1,0 +1,12 @@
+namespace MunShot.Effects
+{
+	/// <summary>
+	/// The groups the photo effects are listed under.
+	/// </summary>
+	public enum PhotoEffectGroup
+	{
+		Explosions,
+		SmokeAndFire,
+		Small
+	}
+}
