@@ -33,7 +33,7 @@ namespace MunShot.Posing
     private Dictionary<Transform, Rotated> _rotated = new();
     private Dictionary<Transform, Rotated> _rotatedBefore = new();
     private Dictionary<Transform, Moved> _movedBefore = new();
-    private readonly List<(Transform Bone, Quaternion Rest)> _rests = new();
+    private readonly List<(Transform Bone, Quaternion Local)> _rests = new();
     private readonly List<Follower> _followers = new();
 
     /// <summary>

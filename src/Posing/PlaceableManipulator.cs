@@ -263,7 +263,7 @@ namespace MunShot.Posing
         /// </summary>
         private IPlaceable Pick(Ray ray, out Vector3 point)
         {
-            var best = _session.PickDouble(ray, out point);
+            IPlaceable best = _session.PickDouble(ray, out point);
             var bestDistance = best != null ? (point - ray.origin).sqrMagnitude : float.MaxValue;
             foreach (var set in _sets)
             {

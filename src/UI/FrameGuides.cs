@@ -86,7 +86,7 @@ public sealed class FrameGuides
 
     private void Draw(MeshGenerationContext context)
     {
-        if (_grid == FrameGrid.None && _shape == FrameShape.None)
+        if (_grid == FrameGrid.None && _shape == FrameShape.Full)
         {
             return;
         }
@@ -105,7 +105,7 @@ public sealed class FrameGuides
         var painter = context.painter2D;
 
         // a shape chosen: dim the scene outside it, edges traced
-        if (_shape != FrameShape.None)
+        if (_shape != FrameShape.Full)
         {
             // Shading goes before the outline and grid, so those lines are drawn over the dimming.
             Shade(painter, screen, frame);
