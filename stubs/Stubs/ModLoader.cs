@@ -1,6 +1,7 @@
 // Stand-in for the mod loader: loads a KerbalMod from its folder the way the loader does.
 using System;
 using System.IO;
+using HarmonyLib;
 using I2.Loc;
 using Redux.ExtraModTypes;
 using SpaceWarp2.API;
@@ -15,10 +16,13 @@ namespace Stubs
     {
         /// <summary>
         /// Makes the mod's object, hands it its metadata, settings and logger, reads its translations, and runs
-        /// OnPreInitialized, OnInitialized and the campaign load steps.
+        /// OnPreInitialized, OnInitialized and the campaign load steps. A fresh game: nothing of an earlier load stays.
         /// </summary>
         public static T Load<T>(string guid, string folder) where T : KerbalMod
         {
+            SaveLoad.Clear();
+            SpaceWarp2.UI.API.Appbar.Appbar.Buttons.Clear();
+            new Harmony(guid).UnpatchAll(guid);
             foreach (string csv in Directory.Exists(Path.Combine(folder, "localizations"))
                          ? Directory.GetFiles(Path.Combine(folder, "localizations"), "*.csv")
                          : Array.Empty<string>())

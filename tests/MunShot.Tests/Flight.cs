@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using MunShotHost;
+using SpaceWarp2.API.Logging;
+
+namespace MunShot.Tests;
+
+/// <summary>
+/// The flight scene with the mod loaded, as the host starts it, keeping the mod's log lines and what the host
+/// printed. Photos and settings go to a fresh folder.
+/// </summary>
+internal sealed class Flight : IDisposable
+{
+    private readonly TextWriter _console = Console.Out;
+    private readonly StringWriter _printed = new();
+
+    public readonly List<string> Log = new();
+    public readonly MunShotPlugin Plugin;
+    public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "MunShotTests", Guid.NewGuid().ToString("N"));
+
+    private Flight()
+    {
+        Environment.SetEnvironmentVariable("MUNSHOT_DATA", DataFolder);
+        SinkLogger.Sink = (level, line) => Log.Add($"[{level}] {line}");
+        Console.SetOut(_printed);
+        Plugin = Host.Start();
+    }
+
+    public static Flight Start() => new();
+
+    /// <summary>Host commands, one a line, as a script gives them.</summary>
+    public Flight Run(params string[] commands)
+    {
+        foreach (string command in commands)
+            Host.Run(command);
+        return this;
+    }
+
+    /// <summary>What the host printed so far, the echoed commands included.</summary>
+    public string Printed => _printed.ToString();
+
+    public PhotoMode PhotoMode => Field<PhotoMode>("_photoMode");
+
+    public T Field<T>(string name) =>
+        (T)typeof(MunShotPlugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Plugin);
+
+    public void Dispose()
+    {
+        Console.SetOut(_console);
+        Environment.SetEnvironmentVariable("MUNSHOT_DATA", null);
+        try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+    }
+}
