@@ -47,15 +47,17 @@ namespace MunShotHost
                 switch (words[0])
                 {
                     case "frames": Frames(int.Parse(words[1])); break;
-                    case "key": Press(words[1].Split('+').Select(Key).ToArray(), 1); break;
-                    case "hold": Press(new[] { Key(words[1]) }, int.Parse(words[2])); break;
+                    case "key": Press(Keys(words[1]), 1); break;
+                    case "hold": Press(Keys(words[1]), int.Parse(words[2])); break;
+                    case "press": foreach (KeyCode key in Keys(words[1])) InputState.Press(key); Frames(1); break;
+                    case "release": foreach (KeyCode key in Keys(words[1])) InputState.Release(key); Frames(1); break;
                     case "mouse": InputState.MousePosition = new Vector2(Number(words[1]), Number(words[2])); Frames(1); break;
                     case "down": InputState.SetButton(Button(words[1]), true); Frames(1); break;
                     case "up": InputState.SetButton(Button(words[1]), false); Frames(1); break;
                     case "wheel": InputState.AddScroll(Number(words[1])); Frames(1); break;
                     case "click":
                         string text = words.Length > 2 ? rest.Substring(words[1].Length).Trim() : null;
-                        if (!Appbar.Click(words[1]) && !FlightScene.ClickPauseMenu(words[1]) && !Panels.Click(words[1], text))
+                        if (!Appbar.Click(words[1]) && !FlightScene.ClickPauseMenu(rest) && !Panels.Click(words[1], text))
                             Console.WriteLine(Panels.LastError);
                         Frames(1);
                         break;
@@ -68,7 +70,7 @@ namespace MunShotHost
                         if (!Panels.ChooseMenu(rest)) Console.WriteLine(Panels.LastError);
                         Frames(1);
                         break;
-                    case "screen": foreach (string shown in Panels.Describe()) Console.WriteLine(shown); break;
+                    case "screen": Screen(); break;
                     case "inspect": Inspect(rest); break;
                     case "state": FlightScene.SetState(Enum.Parse<GameState>(words[1], true)); Frames(1); break;
                     case "language": I2.Loc.LocalizationManager.CurrentLanguage = rest; Frames(1); break;
@@ -97,9 +99,17 @@ namespace MunShotHost
             Frames(1);
         }
 
-        static KeyCode Key(string name) => Enum.Parse<KeyCode>(name.Trim(), true);
+        static KeyCode[] Keys(string names) => names.Split('+').Select(name => Enum.Parse<KeyCode>(name.Trim(), true)).ToArray();
         static int Button(string name) => name == "right" ? 1 : name == "left" ? 0 : throw new FormatException("left or right");
         static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        static void Screen()
+        {
+            foreach (string shown in Panels.Describe()) Console.WriteLine(shown);
+            var menu = FlightScene.Game.UI.EscapeMenu.ShownEntries();
+            if (menu.Count > 0) Console.WriteLine("[pause menu]");
+            foreach (var entry in menu) Console.WriteLine($"  {entry.name} \"{entry.DisplayText}\"");
+        }
 
         static void Inspect(string name)
         {

@@ -97,6 +97,7 @@ namespace Stubs
             UIManager.Install();
             Rendering.Install();
             Panels.Install();
+            InstallVesselSwitch();
         }
 
         static VesselBehavior LoadedVessel(VesselComponent vessel, Vector3 position, Quaternion rotation)

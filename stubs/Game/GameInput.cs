@@ -39,7 +39,8 @@ namespace KSP.Input
             {
                 foreach (var (name, key) in new[] { ("Stage", "space"), ("ThrottleUp", "leftShift"), ("ThrottleDown", "leftCtrl"),
                              ("PitchDown", "w"), ("PitchUp", "s"), ("YawLeft", "a"), ("YawRight", "d"), ("RollLeft", "q"), ("RollRight", "e"),
-                             ("ToggleSAS", "t"), ("ToggleRCS", "r"), ("ToggleLights", "u") })
+                             ("ToggleSAS", "t"), ("ToggleRCS", "r"), ("ToggleLights", "u"),
+                             ("SwitchVesselNext", "rightBracket"), ("SwitchVesselPrev", "leftBracket") })
                     _map.AddAction(name, "<Keyboard>/" + key);
                 _map.Enable();
             }

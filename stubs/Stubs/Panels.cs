@@ -202,11 +202,12 @@ namespace Stubs
         public static bool PointerOverUi(Vector2 screenPos)
         {
             var point = new Vector2(screenPos.x, Screen.height - screenPos.y);
-            foreach (PanelRenderer r in Shown())
-                if (r.Panel.Pick(point) is { } hit && hit != r.Panel.visualTree && hit != r.WindowRoot && !(hit == r.Content && hit is TemplateContainer))
-                    return true;
-            return false;
+            return Shown().Any(r => Hit(r, point) != null);
         }
+
+        /// <summary>The element of a window under a panel point; the window's full-screen roots let the pointer through.</summary>
+        static VisualElement Hit(PanelRenderer r, Vector2 point) =>
+            r.Panel.Pick(point) is { } hit && hit != r.Panel.visualTree && hit != r.WindowRoot && !(hit == r.Content && hit is TemplateContainer) ? hit : null;
 
         /// <summary>The first element with that name in any window, shown or not.</summary>
         public static VisualElement Find(string name) =>
@@ -295,7 +296,7 @@ namespace Stubs
             var point = new Vector2(mouse.x, Screen.height - mouse.y);
             VisualElement hit = null;
             foreach (PanelRenderer r in Shown())
-                if ((hit = r.Panel.Pick(point)) != null) break;
+                if ((hit = Hit(r, point)) != null) break;
             if (hit != _hovered)
             {
                 var before = Chain(_hovered);

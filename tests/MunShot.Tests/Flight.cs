@@ -20,15 +20,24 @@ internal sealed class Flight : IDisposable
     public readonly MunShotPlugin Plugin;
     public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "MunShotTests", Guid.NewGuid().ToString("N"));
 
-    private Flight()
+    private Flight(string settings)
     {
         Environment.SetEnvironmentVariable("MUNSHOT_DATA", DataFolder);
+        // The game starts afresh, with what the player wrote into the settings file before it: the settings bind
+        // once a process, so the last flight's binding is let go.
+        foreach (FieldInfo field in typeof(MunShotSettings).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            if (!field.IsInitOnly && !field.IsLiteral)
+                field.SetValue(null, null);
+        Directory.CreateDirectory(DataFolder);
+        if (settings != null)
+            File.WriteAllText(Path.Combine(DataFolder, "MunShot.cfg"), settings);
         SinkLogger.Sink = (level, line) => Log.Add($"[{level}] {line}");
         Console.SetOut(_printed);
         Plugin = Host.Start();
     }
 
-    public static Flight Start() => new();
+    /// <param name="settings">The settings file's text ("[Section]" and "Key = Value" lines), if any.</param>
+    public static Flight Start(string settings = null) => new(settings);
 
     /// <summary>Host commands, one a line, as a script gives them.</summary>
     public Flight Run(params string[] commands)
@@ -46,8 +55,10 @@ internal sealed class Flight : IDisposable
     public T Field<T>(string name) =>
         (T)typeof(MunShotPlugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Plugin);
 
+    /// <summary>Leaves the campaign as the game does, so nothing of this flight stays open for the next.</summary>
     public void Dispose()
     {
+        Plugin.OnCampaignUnloading();
         Console.SetOut(_console);
         Environment.SetEnvironmentVariable("MUNSHOT_DATA", null);
         try { Directory.Delete(DataFolder, true); } catch (IOException) { }

@@ -98,8 +98,9 @@ public sealed class PhotoSessionTests
     public void ADoubleTheGameNeverBuildsFailsAfterTwentySecondsAndTheOriginalStays()
     {
         _session.Bring(Valentina, _camera, null);
-        Frames(2);
+        Frames(1);
         var entry = Assert.Single(_session.Entries);
+        Assert.False(entry.Double.Model.CharacterExists);
         FlightScene.Game.UnregisterUpdate(entry.Double.Model);
 
         Frames(60 * 20 + 2);
@@ -187,7 +188,7 @@ public sealed class PhotoSessionTests
         Assert.Empty(_session.Entries);
         Assert.Null(_session.Selected);
         Assert.False(Hidden(FlightScene.EvaKerbal));
-        Assert.Empty(Object.FindObjectsByType<Kerbal3DModel>(FindObjectsInactive.Include).Where(m => m.name.StartsWith("MunShot double")));
+        Assert.DoesNotContain(Object.FindObjectsByType<Kerbal3DModel>(FindObjectsInactive.Include), m => m.name.StartsWith("MunShot double"));
 
         // A new factory still has to load; the session closes before the prefabs arrive.
         var fresh = new PhotoSession(new PhotoDoubleFactory(m => _errors.Add(m)), NewPosePlayer, m => _info.Add(m), m => _errors.Add(m));
