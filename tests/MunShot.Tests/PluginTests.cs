@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using HarmonyLib;
 using KSP.Game;
-using MunShotHost;
 using SpaceWarp2.API.Loading;
 using SpaceWarp2.UI.API.Appbar;
 using Stubs;
@@ -27,56 +25,31 @@ public sealed class PluginTests
 
     static string Screen => string.Join("\n", Panels.Describe());
 
-    static PhotoMode PhotoModeOf(MunShotPlugin plugin) =>
-        (PhotoMode)typeof(MunShotPlugin).GetField("_photoMode", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(plugin);
-
-    /// <summary>
-    /// The game started again after the player wrote <paramref name="cfg"/> into the settings file. The settings bind
-    /// once a process, so they are let go before and after (the next test binds its own defaults).
-    /// </summary>
-    static MunShotPlugin Restart(Flight f, string cfg)
-    {
-        File.WriteAllText(Path.Combine(f.DataFolder, "MunShot.cfg"), cfg);
-        Unbind();
-        return Host.Start();
-    }
-
-    static void Unbind()
-    {
-        foreach (FieldInfo field in typeof(MunShotSettings).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(x => !x.IsInitOnly && !x.IsLiteral))
-            field.SetValue(null, null);
-    }
-
     [Fact]
     public void LoadingReadsTheSettingsFileLoadsTheAssetsAndRegistersTrayConvertersAndPatch()
     {
-        using var f = Flight.Start();
-        try
-        {
-            var plugin = Restart(f, "[Photo Mode]\nHide Photo Mode UI = J\n");
-            PhotoMode photoMode = PhotoModeOf(plugin);
-            Assert.DoesNotContain(f.Log, l => l.StartsWith("[Error]") || l.StartsWith("[Warning]"));
-            Assert.NotNull(photoMode.Look.CelShader);
-            Assert.NotNull(Appbar.Buttons[Tray].Icon);
-            var patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(UIManager), nameof(UIManager.LateUpdateMouseOverLogic)));
-            Assert.Contains(patches.Prefixes, p => p.owner == "MunShot");
+        using var f = Flight.Start("[Photo Mode]\nHide Photo Mode UI = J\n");
+        PhotoMode photoMode = f.PhotoMode;
+        Assert.DoesNotContain(f.Log, l => l.StartsWith("[Error]") || l.StartsWith("[Warning]"));
+        Assert.NotNull(photoMode.Look.CelShader);
+        Assert.NotNull(Appbar.Buttons[Tray].Icon);
+        var patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(UIManager), nameof(UIManager.LateUpdateMouseOverLogic)));
+        Assert.Contains(patches.Prefixes, p => p.owner == "MunShot");
 
-            // The asset step runs on every campaign load and finishes at once after the first.
-            var steps = new System.Collections.Generic.List<string>();
-            SaveLoad.RunCampaignPhase(CampaignPhase.Loading, steps.Add);
-            Assert.Equal(new[] { "MunShot: Loading photo mode" }, steps);
+        // The asset step runs on every campaign load and finishes at once after the first.
+        var steps = new System.Collections.Generic.List<string>();
+        SaveLoad.RunCampaignPhase(CampaignPhase.Loading, steps.Add);
+        Assert.Equal(new[] { "MunShot: Loading photo mode" }, steps);
 
-            // The window opens from the loaded UXML, its converters bound without a problem; J (from the file) hides it, H doesn't.
-            f.Run($"click {Tray}", "frames 1", "key H");
-            Assert.True(photoMode.IsOpen);
-            Assert.Contains("VisualElement#chrome", Screen);
-            Assert.DoesNotContain("VisualElement#ink-options", Screen);
-            Assert.Empty(Panels.Problems);
-            f.Run("key J");
-            Assert.True(photoMode.UiHidden);
-            Assert.DoesNotContain("VisualElement#chrome", Screen);
-        }
-        finally { Unbind(); }
+        // The window opens from the loaded UXML, its converters bound without a problem; J (from the file) hides it, H doesn't.
+        f.Run($"click {Tray}", "frames 1", "key H");
+        Assert.True(photoMode.IsOpen);
+        Assert.Contains("VisualElement#chrome", Screen);
+        Assert.DoesNotContain("VisualElement#ink-options", Screen);
+        Assert.Empty(Panels.Problems);
+        f.Run("key J");
+        Assert.True(photoMode.UiHidden);
+        Assert.DoesNotContain("VisualElement#chrome", Screen);
     }
 
     [Fact]
@@ -163,18 +136,13 @@ public sealed class PluginTests
     [Fact]
     public void ThePoseLabStaysShutUntilEnabledAndPosesTheActiveEvaKerbal()
     {
-        using var f = Flight.Start().Run("key LeftAlt+L");
-        Assert.DoesNotContain("[MunShot_PoseLab]", Screen);
-        try
-        {
-            Restart(f, "[Developer]\nEnable Pose Lab = true\n");
-            f.Run("key LeftAlt+L");
-            Assert.Contains("Label \"The active vessel 'Kerbal X' is not a kerbal on EVA.\"", Screen);
-            // The player switches to the kerbal on EVA (the host has no command for it).
-            FlightScene.Game.ViewController.SetActiveSimVessel(FlightScene.EvaVessel);
-            f.Run("click MunShot_PoseLab Refresh");
-            Assert.Contains("Label \"Posing: Valentina Kerman (the active EVA kerbal)\"", Screen);
-        }
-        finally { Unbind(); }
+        using (Flight.Start().Run("key LeftAlt+L"))
+            Assert.DoesNotContain("[MunShot_PoseLab]", Screen);
+
+        using var f = Flight.Start("[Developer]\nEnable Pose Lab = true\n").Run("key LeftAlt+L");
+        Assert.Contains("Label \"The active vessel 'Kerbal X' is not a kerbal on EVA.\"", Screen);
+        // The player switches to the kerbal on EVA.
+        f.Run("key RightBracket", "click MunShot_PoseLab Refresh");
+        Assert.Contains("Label \"Posing: Valentina Kerman (the active EVA kerbal)\"", Screen);
     }
 }
