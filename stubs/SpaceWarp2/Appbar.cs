@@ -1,4 +1,4 @@
-// Stand-in for the loader's app tray (SpaceWarp2.UI.API.Appbar, Redux.UI.AppBar): toggle buttons by id.
+// Stand-in for the loader's app tray (SpaceWarp2.UI.API.Appbar, Redux.UI.AppBar): toggle buttons by id, and Unity's Sprite for their icons.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's legacy input manager (UnityEngine.Input), read from Stubs.InputState.
+// Stand-in for Unity's legacy input manager and cursor (UnityEngine.Input, Cursor), read from Stubs.InputState.
 using Stubs;
 
 namespace UnityEngine
