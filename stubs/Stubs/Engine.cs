@@ -74,6 +74,8 @@ namespace Stubs
             Time.deltaTime = Time.unscaledDeltaTime = Time.time = Time.unscaledTime = 0f;
             Time.timeScale = 1f;
             Physics.queriesHitTriggers = true;
+            InputState.Reset();
+            UnityEngine.InputSystem.InputAction.ForgetAll();
             Debug.Lines.Clear();
             Application.ClearListeners();
         }

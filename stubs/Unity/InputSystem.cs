@@ -114,6 +114,12 @@ namespace UnityEngine.InputSystem
             return key == KeyCode.None ? default : (InputState.WentDown(key), InputState.WentUp(key));
         }
 
+        /// <summary>A new game: the last one's actions fire no more.</summary>
+        internal static void ForgetAll()
+        {
+            lock (All) All.Clear();
+        }
+
         /// <summary>The input system's update: fires the enabled actions whose bindings changed this frame.</summary>
         internal static void UpdateAll()
         {

@@ -23,17 +23,25 @@ internal sealed class Flight : IDisposable
     private Flight(string settings)
     {
         Environment.SetEnvironmentVariable("MUNSHOT_DATA", DataFolder);
-        // The game starts afresh, with what the player wrote into the settings file before it: the settings bind
-        // once a process, so the last flight's binding is let go.
-        foreach (FieldInfo field in typeof(MunShotSettings).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
-            if (!field.IsInitOnly && !field.IsLiteral)
-                field.SetValue(null, null);
+        ForgetTheLastGame();
         Directory.CreateDirectory(DataFolder);
         if (settings != null)
             File.WriteAllText(Path.Combine(DataFolder, "MunShot.cfg"), settings);
         SinkLogger.Sink = (level, line) => Log.Add($"[{level}] {line}");
         Console.SetOut(_printed);
         Plugin = Host.Start();
+    }
+
+    /// <summary>
+    /// The game starts afresh, as in a new process: what the mod keeps for the whole process (the settings it bound,
+    /// the copy of the VAB's handles, whose object went with the last scene) is let go.
+    /// </summary>
+    internal static void ForgetTheLastGame()
+    {
+        foreach (Type type in new[] { typeof(MunShotSettings), typeof(MunShotPlugin).Assembly.GetType("MunShot.Posing.VabHandleTemplate") })
+            foreach (FieldInfo field in type.GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+                if (!field.IsInitOnly && !field.IsLiteral)
+                    field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
     }
 
     /// <param name="settings">The settings file's text ("[Section]" and "Key = Value" lines), if any.</param>
