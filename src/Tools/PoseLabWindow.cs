@@ -9,6 +9,7 @@ using UitkForKsp2.API;
 using UitkForKsp2.Controls;
 using UnityEngine;
 using UnityEngine.UIElements;
+using ILogger = SpaceWarp2.API.Logging.ILogger;
 
 namespace MunShot.Tools {
     /// <summary>

@@ -93,7 +93,6 @@ namespace KSP.Assets
         /// <summary>Adds (or replaces) the builder of a prefab address.</summary>
         public static void RegisterBuilder(string address, Func<GameObject> build) => s_builders[address] = build;
         internal static void RegisterAsset(string address, Func<Object> build) => s_builders[address] = build;
-        public static bool HasAddress(string address) => s_builders.ContainsKey(address);
 
         /// <summary>The hidden (inactive) parent of built prefabs: they can be found and copied but don't run.</summary>
         public static Transform PrefabHolder

@@ -32,7 +32,6 @@ namespace Stubs
         {
             InputState.BeginFrame();
             FrameCount++;
-            Debug.Lines.Clear();
             Time.unscaledDeltaTime = FrameSeconds;
             Time.deltaTime = FrameSeconds * Time.timeScale;
             Time.unscaledTime += FrameSeconds;
@@ -76,7 +75,6 @@ namespace Stubs
             Physics.queriesHitTriggers = true;
             InputState.Reset();
             UnityEngine.InputSystem.InputAction.ForgetAll();
-            Debug.Lines.Clear();
             Application.ClearListeners();
         }
 

@@ -11,19 +11,16 @@ namespace Stubs
         static readonly bool[] Buttons = new bool[3], ButtonsBefore = new bool[3], ButtonsNow = new bool[3];
         static Vector2 _mouse, _mouseBefore;
         static float _scrollPending;
-        static string _typedPending = "";
 
         /// <summary>The pointer in screen pixels, bottom-left origin.</summary>
         public static Vector2 MousePosition { get => _mouse; set => _mouse = value; }
         public static Vector2 MouseDelta { get; private set; }
         public static float Scroll { get; private set; }
-        public static string Typed { get; private set; } = "";
 
         public static void Press(KeyCode key) => Pending.Add(key);
         public static void Release(KeyCode key) => Pending.Remove(key);
         public static void SetButton(int button, bool down) => Buttons[button] = down;
         public static void AddScroll(float notches) => _scrollPending += notches;
-        public static void Type(string text) => _typedPending += text;
 
         /// <summary>Takes this frame's state: what went down or up since the last frame.</summary>
         public static void BeginFrame()
@@ -41,8 +38,6 @@ namespace Stubs
             _mouseBefore = _mouse;
             Scroll = _scrollPending;
             _scrollPending = 0;
-            Typed = _typedPending;
-            _typedPending = "";
         }
 
         /// <summary>Lets go of every key and button, for a fresh start.</summary>
@@ -50,7 +45,7 @@ namespace Stubs
         {
             Held.Clear(); Pending.Clear(); Before.Clear();
             System.Array.Clear(Buttons); System.Array.Clear(ButtonsBefore); System.Array.Clear(ButtonsNow);
-            _scrollPending = 0; Scroll = 0; MouseDelta = Vector2.zero; _typedPending = ""; Typed = "";
+            _scrollPending = 0; Scroll = 0; MouseDelta = Vector2.zero;
         }
 
         public static bool IsHeld(KeyCode key) => Held.Contains(key);

@@ -198,13 +198,6 @@ namespace Stubs
             return lines;
         }
 
-        /// <summary>Whether a point (screen pixels, bottom-left origin) is over a pickable element of a shown window.</summary>
-        public static bool PointerOverUi(Vector2 screenPos)
-        {
-            var point = new Vector2(screenPos.x, Screen.height - screenPos.y);
-            return Shown().Any(r => Hit(r, point) != null);
-        }
-
         /// <summary>The element of a window under a panel point; the window's full-screen roots let the pointer through.</summary>
         static VisualElement Hit(PanelRenderer r, Vector2 point) =>
             r.Panel.Pick(point) is { } hit && hit != r.Panel.visualTree && hit != r.WindowRoot && !(hit == r.Content && hit is TemplateContainer) ? hit : null;

@@ -17,8 +17,6 @@ namespace Stubs
         static Camera s_camera;
         static List<(string Name, int Draws)> s_passes = new List<(string, int)>();
 
-        /// <summary>The camera the last frame was rendered for (null if none).</summary>
-        public static Camera LastCamera => s_camera;
         /// <summary>The render-graph passes run in the last frame, in order, with their draw calls.</summary>
         public static IReadOnlyList<(string Name, int Draws)> LastPasses => s_passes;
 

@@ -63,7 +63,6 @@ namespace UnityEngine
             _pixelsOwner = GetInstanceID();
         }
 
-        public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public Color[] GetPixels() => (Color[])Pixels.Clone();
         public void SetPixels(Color[] colors)
         {

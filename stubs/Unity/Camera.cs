@@ -83,7 +83,6 @@ namespace UnityEngine
             var local = det == 0f ? new Vector3(0f, 0f, z) : new Vector3((e * d - b * f) / det, (a * f - e * c) / det, z);
             return transform.position + transform.rotation * new Vector3(local.x, local.y, -local.z);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         /// <summary>A ray from the near plane through viewport point (x, y).</summary>
         public Ray ViewportPointToRay(Vector3 position)
@@ -114,16 +113,11 @@ namespace UnityEngine
             FindObjectsByType<Camera>(FindObjectsInactive.Exclude).Where(c => c.isActiveAndEnabled);
     }
 
-    /// <summary>The game window's size in pixels (1920x1080 unless the host changes it).</summary>
+    /// <summary>The game window's size in pixels (1920x1080).</summary>
     public static partial class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = Math.Max(1, width);
-            Screen.height = Math.Max(1, height);
-        }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     /// <summary>Screenshots: the screen's picture as the render step left it (see Texture2D.ScreenSource).</summary>

@@ -41,13 +41,8 @@ namespace UnityEngine
 
         public static Matrix4x4 zero => default;
         public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-        public bool isIdentity => this == identity;
 
         public Vector4 GetColumn(int index) => new(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 column) { this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w; }
-        public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
-        public Vector3 GetPosition() => new(m03, m13, m23);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -71,20 +66,10 @@ namespace UnityEngine
         }
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            var v = this * new Vector4(p.x, p.y, p.z, 1f);
-            var w = 1f / v.w;
-            return new Vector3(v.x * w, v.y * w, v.z * w);
-        }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyVector(Vector3 v) => new(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
         public static Matrix4x4 Scale(Vector3 v) => new() { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
@@ -95,7 +80,6 @@ namespace UnityEngine
             return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0f), new Vector4(u.x, u.y, u.z, 0f), new Vector4(f.x, f.y, f.z, 0f), new Vector4(0f, 0f, 0f, 1f));
         }
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
         /// The matrix that places an object at <paramref name="from"/> looking at <paramref name="to"/>.
         public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
 
@@ -105,28 +89,6 @@ namespace UnityEngine
             var depth = zNear - zFar;
             return new Matrix4x4 { m00 = cot / aspect, m11 = cot, m22 = (zFar + zNear) / depth, m23 = 2f * zFar * zNear / depth, m32 = -1f };
         }
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar) => new()
-        {
-            m00 = 2f / (right - left), m11 = 2f / (top - bottom), m22 = -2f / (zFar - zNear),
-            m03 = -(right + left) / (right - left), m13 = -(top + bottom) / (top - bottom), m23 = -(zFar + zNear) / (zFar - zNear), m33 = 1f
-        };
-        public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar) => new()
-        {
-            m00 = 2f * zNear / (right - left), m02 = (right + left) / (right - left),
-            m11 = 2f * zNear / (top - bottom), m12 = (top + bottom) / (top - bottom),
-            m22 = -(zFar + zNear) / (zFar - zNear), m23 = -2f * zFar * zNear / (zFar - zNear), m32 = -1f
-        };
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var r = new Matrix4x4();
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i];
-                return r;
-            }
-        }
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
 
         public float determinant => (float)Det(this, out _);
         public Matrix4x4 inverse => Inverse(this);
@@ -185,7 +147,6 @@ namespace UnityEngine
                 return s;
             }
         }
-        public bool ValidTRS() => !float.IsNaN(determinant) && determinant != 0f && m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f;
 
         public bool Equals(Matrix4x4 other) => this == other;
         public override bool Equals(object other) => other is Matrix4x4 m && this == m;

@@ -15,19 +15,12 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-    }
-
-    public partial class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
     }
 
     public abstract partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         /// <summary>The world-space bounding box of the shape.</summary>
         public abstract Bounds bounds { get; }
@@ -118,7 +111,6 @@ namespace UnityEngine
     public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         Bounds MeshBounds => sharedMesh != null ? sharedMesh.bounds : default;
         public override Bounds bounds => sharedMesh != null ? LocalBoxBounds(MeshBounds.center, MeshBounds.extents) : new Bounds(transform.position, Vector3.zero);
         internal override bool Intersect(Vector3 o, Vector3 d, out float distance, out Vector3 normal)

@@ -29,7 +29,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
-        public SceneManagement.Scene scene => default;
 
         public void SetActive(bool value)
         {

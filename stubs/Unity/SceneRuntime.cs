@@ -1,9 +1,6 @@
 // Stand-in for Unity's runtime statics (UnityEngine.Time, Application, Debug, SceneManagement): driven by Stubs.Engine.
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using Stubs;
 
 namespace UnityEngine
 {
@@ -14,8 +11,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount => Engine.FrameCount;
-        public static float realtimeSinceStartup => unscaledTime;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -53,23 +48,11 @@ namespace UnityEngine
         public static void LogWarning(object message) => Application.Log(LogType.Warning, message?.ToString(), null);
         public static void LogError(object message) => Application.Log(LogType.Error, message?.ToString(), null);
         public static void LogException(Exception exception) => Application.Log(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
-        /// <summary>Lines drawn this frame (start, end, colour); cleared at each frame's start.</summary>
-        public static readonly List<(Vector3 start, Vector3 end, Color color)> Lines = new();
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) => Lines.Add((start, end, color));
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public partial struct Scene
-    {
-        public string name => "Flight";
-        public bool isLoaded => true;
-        public GameObject[] GetRootGameObjects() => Engine.Objects.Where(g => g.transform.parent == null).ToArray();
-    }
-
-    public static partial class SceneManager
-    {
-        public static Scene GetActiveScene() => default;
-    }
+    /// <summary>Only here so that the mod's `using UnityEngine.SceneManagement;` finds the namespace.</summary>
+    public partial struct Scene { }
 }

@@ -120,8 +120,6 @@ namespace UnityEngine.UIElements
     {
         public IEventHandler target { get; internal set; }
         public VisualElement currentTarget { get; internal set; }
-        internal bool Stopped;
-        public void StopPropagation() => Stopped = true;
     }
 
     public abstract partial class EventBase<T> : EventBase where T : EventBase<T>, new()
@@ -231,7 +229,6 @@ namespace UnityEngine.UIElements
         }
 
         public void ExecuteLater(long delayMs) { Resume(); Due = Stubs.Panels.NowMs + delayMs; }
-        public ScheduledItem StartingIn(long delayMs) { Due = Stubs.Panels.NowMs + delayMs; return this; }
         public ScheduledItem Every(long intervalMs) { Interval = intervalMs; return this; }
         public void Pause() { isActive = false; Stubs.Panels.Scheduled.Remove(this); }
 
@@ -313,7 +310,6 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public string tooltip { get => _tooltip; set { _tooltip = value; TooltipKey = null; } }
-        public object userData { get; set; }
         public object dataSource { get; set; }
         public PickingMode pickingMode { get; set; }
         public InlineStyle style { get; } = new InlineStyle();
@@ -400,7 +396,6 @@ namespace UnityEngine.UIElements
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
 
         public void AddManipulator(IManipulator manipulator) => manipulator.target = this;
-        public void RemoveManipulator(IManipulator manipulator) => manipulator.target = null;
 
         // geometry: explicit style values only; unset sizes are 0 except for elements that fill their parent
         public Rect layout
@@ -460,7 +455,7 @@ namespace UnityEngine.UIElements
         public void SendEvent(EventBase evt)
         {
             evt.target ??= this;
-            for (var e = this; e != null && !evt.Stopped; e = e.parent)
+            for (var e = this; e != null; e = e.parent)
             {
                 evt.currentTarget = e;
                 e.Invoke(evt);

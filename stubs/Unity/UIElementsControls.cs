@@ -152,7 +152,6 @@ namespace UnityEngine.UIElements
         public float fixedItemHeight { get; set; } = 22f;
         public SelectionType selectionType { get; set; } = SelectionType.Single;
         public event Action<IEnumerable<object>> selectionChanged;
-        public object selectedItem => _items != null && _selected >= 0 && _selected < _items.Count ? _items[_selected] : null;
 
         public int selectedIndex
         {
@@ -178,8 +177,6 @@ namespace UnityEngine.UIElements
             }
             if (_selected >= _items.Count) selectedIndex = -1;
         }
-
-        public void Rebuild() => RefreshItems();
     }
 
     /// <summary>A pop-up menu; DropDown makes it the open menu (Stubs.Panels.OpenMenu) for the host to choose from.</summary>
