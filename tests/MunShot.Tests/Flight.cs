@@ -47,6 +47,14 @@ internal sealed class Flight : IDisposable
     /// <param name="settings">The settings file's text ("[Section]" and "Key = Value" lines), if any.</param>
     public static Flight Start(string settings = null) => new(settings);
 
+    /// <summary>The flight with photo mode opened by its shortcut.</summary>
+    public static Flight Open()
+    {
+        Flight f = Start().Run("key LeftAlt+P", "frames 1");
+        Xunit.Assert.True(f.PhotoMode.IsOpen);
+        return f;
+    }
+
     /// <summary>Host commands, one a line, as a script gives them.</summary>
     public Flight Run(params string[] commands)
     {

@@ -14,13 +14,6 @@ public sealed class PhotoCameraTests
 {
     static Camera Cam => FlightScene.Camera;
 
-    static Flight Open()
-    {
-        var f = Flight.Start().Run("key LeftAlt+P", "frames 1");
-        Assert.True(f.PhotoMode.IsOpen);
-        return f;
-    }
-
     static void Near(float expected, float actual, float within = 0.01f) =>
         Assert.True(Math.Abs(expected - actual) <= within, $"expected {expected}, got {actual}");
 
@@ -30,7 +23,7 @@ public sealed class PhotoCameraTests
     [InlineData(KeyCode.LeftShift, 15.027f)]  // fast: 25 m/s doubling each second, Σ 25·2^(k/60)/60 for k = 1..30
     public void WFliesForwardAtTheChosenSpeed(KeyCode modifier, float metres)
     {
-        using var f = Open();
+        using var f = Flight.Open();
         Vector3 start = Cam.transform.position, forward = Cam.transform.forward;
         if (modifier != KeyCode.None) InputState.Press(modifier);
         f.Run("hold W 30");
@@ -44,7 +37,7 @@ public sealed class PhotoCameraTests
     [Fact]
     public void RightDragLooksAroundWithTheCursorLockedUntilLetGo()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         Vector3 forward = Cam.transform.forward, up = Cam.transform.up;
         f.Run("mouse 960 540", "down right", "mouse 1060 540");
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
@@ -59,7 +52,7 @@ public sealed class PhotoCameraTests
     [Fact]
     public void QRollsAndRLevelsTheHorizonKeepingTheView()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         Vector3 forward = Cam.transform.forward, up = Cam.transform.up;
         f.Run("hold Q 60");
         Near(45f, Vector3.SignedAngle(up, Cam.transform.up, forward), 0.05f);
@@ -74,7 +67,7 @@ public sealed class PhotoCameraTests
     [Fact]
     public void WheelMovesAlongTheCamerasUp()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         Vector3 start = Cam.transform.position, up = Cam.transform.up;
         f.Run("wheel 2");
         // Two notches × 5 m/s × 0.2 s.
@@ -84,7 +77,7 @@ public sealed class PhotoCameraTests
     [Fact]
     public void OrbitCirclesTheVesselAndTheWheelZooms()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         f.PhotoMode.SetCameraMode(PhotoCameraMode.Orbit);
         f.Run("frames 1");
         Assert.Equal(PhotoCameraMode.Orbit, f.PhotoMode.Camera.Mode);
@@ -118,7 +111,7 @@ public sealed class PhotoCameraTests
     [Fact]
     public void ClosingGivesTheCameraBack()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         f.Run("hold W 30", "key LeftAlt+P", "frames 1");
         Assert.False(f.PhotoMode.IsOpen);
         var manager = FlightScene.Game.CameraManager;

@@ -15,13 +15,6 @@ namespace MunShot.Tests;
 /// input lock and the part-hover patch.</summary>
 public sealed class PhotoCaptureTests
 {
-    static Flight Open()
-    {
-        var f = Flight.Start().Run("key LeftAlt+P", "frames 1");
-        Assert.True(f.PhotoMode.IsOpen);
-        return f;
-    }
-
     static string Photos => Path.Combine(Application.persistentDataPath, PhotoCapture.Folder);
 
     static string[] Files() => Directory.Exists(Photos) ? Directory.GetFiles(Photos, "*.png") : Array.Empty<string>();
@@ -36,7 +29,7 @@ public sealed class PhotoCaptureTests
     [Fact]
     public void ThePhotoIsWrittenCroppedToEachFrameShape()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         var said = new List<string>();
         f.PhotoMode.Status += said.Add;
         var expected = new Dictionary<FrameShape, (int, int)>
@@ -81,7 +74,7 @@ public sealed class PhotoCaptureTests
     [Fact]
     public void ASecondTakeWhileCapturingIsIgnored()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         int started = 0, finished = 0;
         f.PhotoMode.Capture.Started += () => started++;
         f.PhotoMode.Capture.Finished += _ => finished++;
@@ -98,7 +91,7 @@ public sealed class PhotoCaptureTests
     [Fact]
     public void ClosingMidCaptureCancelsItWithNothingToTell()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         var finished = new List<string>();
         f.PhotoMode.Capture.Finished += finished.Add;
         f.PhotoMode.TakePhoto();
@@ -151,7 +144,7 @@ public sealed class PhotoCaptureTests
     [Fact]
     public void HudSharpTexturesAndInputLockEngageWhileOpenAndReleaseOnClose()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         var game = FlightScene.Game;
         var flightActions = game.Input.Flight.Get().actions;
         Assert.Equal(UIStateViews.PhotoModeView, game.UI.ViewController.CurrentView);

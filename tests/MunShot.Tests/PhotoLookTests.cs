@@ -17,13 +17,6 @@ namespace MunShot.Tests;
 /// volume, the registered render hooks and the passes of the last rendered frame.</summary>
 public sealed class PhotoLookTests
 {
-    static Flight Open()
-    {
-        var f = Flight.Start().Run("key LeftAlt+P", "frames 1");
-        Assert.True(f.PhotoMode.IsOpen);
-        return f;
-    }
-
     static T Volume<T>() where T : VolumeComponent
     {
         Volume volume = Object.FindObjectsByType<Volume>(FindObjectsInactive.Include, FindObjectsSortMode.None)
@@ -46,7 +39,7 @@ public sealed class PhotoLookTests
     [Fact]
     public void FieldOfViewFisheyeAndVignetteReachTheCameraAndVolume()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         f.PhotoMode.Camera.FieldOfView = 30f;
         f.PhotoMode.SetFisheye(1f);
         f.PhotoMode.SetVignette(0.5f);
@@ -67,7 +60,7 @@ public sealed class PhotoLookTests
     [Fact]
     public void DepthOfFieldFocusAndApertureReachTheVolume()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         var dof = Volume<ReduxDepthOfField>();
         Assert.False(dof.Enabled.overrideState);
 
@@ -92,7 +85,7 @@ public sealed class PhotoLookTests
     [Fact]
     public void ColourSettingsReachTheVolumeAndResetTakesThemOff()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         f.PhotoMode.SetExposure(5f);
         f.PhotoMode.SetContrast(20f);
         f.PhotoMode.SetSaturation(-40f);
@@ -119,7 +112,7 @@ public sealed class PhotoLookTests
     [InlineData(PhotoFilter.Ink, "MunShot Ink", false, 0f, 0f)]
     public void EachFilterReachesTheVolumeAndTheRenderedPasses(PhotoFilter filter, string pass, bool sepia, float saturation, float vignette)
     {
-        using var f = Open();
+        using var f = Flight.Open();
         f.PhotoMode.SetFilter(filter);
         f.Run("frames 1");
 
@@ -134,7 +127,7 @@ public sealed class PhotoLookTests
     [Fact]
     public void CelAndInkRegisterTheirHooksWhileOpenAndTheirSettingsReachThem()
     {
-        using var f = Open();
+        using var f = Flight.Open();
         Assert.Equal(9, CameraRenderHooks.Hooks.Count(h => h.GetType().Assembly == typeof(PhotoLook).Assembly));
 
         f.PhotoMode.SetFilter(PhotoFilter.Ink);

@@ -18,8 +18,6 @@ namespace MunShot.Tests;
 /// <summary>The player's ways into the windows: photo mode opened, kerbals brought in, what the screen shows.</summary>
 internal static class Ui
 {
-    public static Flight Open() => Flight.Start().Run("key LeftAlt+P");
-
     /// <summary>Brings a kerbal in from the bring-in menu and waits until the double is built.</summary>
     public static PhotoSession.Entry BringIn(Flight f, string name = "Valentina Kerman")
     {
@@ -72,7 +70,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void HKeyHidesAndShowsTheInterface()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("key H");
         Assert.True(f.PhotoMode.UiHidden);
         Assert.DoesNotContain("#chrome", Ui.Screen());
@@ -86,7 +84,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void TabsShowTheirPageAndTitle()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         string[] tabs = { "kerbals", "pose", "camera", "color", "filters", "light", "fx" };
         string[] titles = { "Kerbals", "Pose", "Camera", "Color", "Filters", "Light", "Effects" };
         for (int i = tabs.Length - 1; i >= 0; i--)
@@ -104,7 +102,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void BringInMenuBringsADoubleAndNoLongerOffersThem()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         PhotoSession.Entry entry = Ui.BringIn(f);
         Assert.Equal("Valentina Kerman", entry.Double.Source.Name);
         Assert.Contains("Button \"Valentina Kerman\" [pm-item selected]", Ui.Screen());
@@ -122,7 +120,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void KerbalListSelectsAndRemovesDoubles()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         PhotoSession.Entry valentina = Ui.BringIn(f);
         PhotoSession.Entry bill = Ui.BringIn(f, "Bill Kerman");
         Assert.Same(bill, f.PhotoMode.Session.Selected);
@@ -143,7 +141,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void DraggingOverTheSceneShowsTheSelectionBox()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("mouse 800 700", "down left", "mouse 1100 400", "frames 1");
         VisualElement box = Panels.Find("selection-box");
         Assert.Contains("VisualElement#selection-box", Ui.Screen());
@@ -156,7 +154,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void PoseListHoldsAPresetAndTheJetpackToggleDeploysIt()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         PhotoSession.Entry entry = Ui.BringIn(f);
         f.Run("click tab-pose", "click pose-list Wave");
         Assert.Equal("Wave", entry.Preset.DisplayName);
@@ -174,7 +172,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void HelmetVisorAndLightTogglesDressTheDouble()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         PhotoSession.Entry entry = Ui.BringIn(f);
         f.Run("set helmet-lights on", "set visor off");
         Assert.True(entry.Double.LightsOn);
@@ -189,7 +187,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void ToolButtonsAndAngleSnapSetTheManipulator()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         Ui.BringIn(f);
         f.Run("click tool-rotate", "set angle-snap off");
         Assert.Equal(HandleMode.Rotate, f.PhotoMode.Manipulator.Mode);
@@ -203,7 +201,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void SnapToSurfaceAndStandUprightPlaceTheDouble()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         PhotoSession.Entry entry = Ui.BringIn(f);
         entry.Root.rotation = Quaternion.Euler(40, 0, 30);
 
@@ -219,7 +217,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void CameraButtonsSwitchModeAndTheOrbitListPicksTheTarget()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         Ui.BringIn(f);
         f.Run("click tab-camera", "click camera-orbit");
         Assert.Equal(PhotoCameraMode.Orbit, f.PhotoMode.Camera.Mode);
@@ -239,7 +237,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void LensSlidersSetTheCameraAndShowTheirValues()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-camera", "set field-of-view 35", "set fisheye 0.5", "set vignette 0.25");
         Assert.Equal(35f, f.PhotoMode.Camera.FieldOfView, 3);
         Assert.Equal(35f, FlightScene.Camera.fieldOfView, 3);
@@ -252,7 +250,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void DepthOfFieldControlsSetFocusAndAperture()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         PhotoSession.Entry entry = Ui.BringIn(f);
         f.Run("click tab-camera", "set focus-distance 1", "set blur 0");
         Assert.True(f.PhotoMode.Look.DepthOfField);
@@ -277,7 +275,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void FrameSelectorsSetTheCropAndDrawTheGuides()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-camera", "set frame-shape 1:1", "set frame-grid 1", "frames 1");
         Assert.Equal(FrameShape.Square, f.PhotoMode.Capture.Crop);
         Assert.Equal("1:1", ((UitkForKsp2.Controls.Selector)Panels.Find("frame-shape")).ValueLabel.text);
@@ -291,7 +289,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void ColourSlidersAndResetColour()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-color");
         Assert.False(Ui.Enabled("reset-color"));
 
@@ -309,7 +307,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void FilterMenuInkPresetsColoursAndSliders()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-filters", "click choose-filter", "menu Ink");
         Assert.Equal(PhotoFilter.Ink, f.PhotoMode.Look.Filter);
         Assert.Equal("Ink", Ui.Text("choose-filter"));
@@ -333,7 +331,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void LightsAreAddedChangedAndRemovedFromTheLightPage()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-light", "click add-light");
         PhotoLight light = Assert.Single(f.PhotoMode.Lights.All);
         Assert.Equal("Light 1 added.", Ui.Text("toast"));
@@ -356,7 +354,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void EffectsAreAddedFromTheGroupedMenuChangedAndRemoved()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-fx", "click add-effect");
         string menu = Ui.Screen().Split("[menu]")[1];
         Assert.Contains("Smoke and fire (disabled)", menu);
@@ -378,7 +376,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void ShutterHidesTheWindowSavesTheCroppedPhotoAndSaysWhere()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-camera", "set frame-shape 4:3", "click shutter");
         Assert.True(f.PhotoMode.Capture.IsCapturing);
         Assert.DoesNotContain("[MunShot_PhotoMode]", Ui.Screen());
@@ -395,7 +393,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void TheToastGoesAfterThreeAndAHalfSecondsUnlessANewerOneCame()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-camera", "click focus-on-selected", "frames 120");
         f.PhotoMode.SetCameraMode(PhotoCameraMode.Orbit);
         string newer = Ui.Text("toast");
@@ -408,7 +406,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void ALanguageChangeRetranslatesTheWindow()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         Ui.BringIn(f);
         I2.Loc.LocalizationManager.AddTerm("Français", "MunShot/UI/Kerbals", "Kerbonautes");
         I2.Loc.LocalizationManager.AddTerm("Français", "MunShot/UI/HintFly", "Voler");
@@ -437,7 +435,7 @@ public sealed class PhotoModeWindowTests
     [InlineData(true, "That kerbal is still on the way.")]
     public void KerbalCommandsWithoutAReadyDoubleSayWhy(bool building, string status)
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         if (building) f.Run("click bring-in", "menu Valentina Kerman");
         f.Run("click tab-camera", "click focus-on-selected");
         Assert.Equal(status, Ui.Text("toast"));
@@ -457,7 +455,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void AddLightAndAddEffectTurnOffWhenFullAndRefuseWithAStatus()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         f.Run("click tab-light", "click add-light", "click add-light", "click add-light", "click add-light");
         Assert.Equal(4, f.PhotoMode.Lights.All.Count);
         Assert.False(Ui.Enabled("add-light"));
@@ -478,7 +476,7 @@ public sealed class PhotoModeWindowTests
     [Fact]
     public void BringInTurnsOffOnceEveryoneIsIn()
     {
-        using var f = Ui.Open();
+        using var f = Flight.Open();
         foreach (string name in new[] { "Valentina Kerman", "Bill Kerman", "Bob Kerman", "Jebediah Kerman" })
             Ui.BringIn(f, name);
         Assert.False(Ui.Enabled("bring-in"));

@@ -12,7 +12,7 @@ public sealed class PoseControlsWindowTests
     /// <summary>Photo mode open with Valentina in, her pose customized and the pose controls open.</summary>
     static (Flight F, PhotoSession.Entry Entry) OpenControls()
     {
-        var f = Ui.Open();
+        var f = Flight.Open();
         PhotoSession.Entry entry = Ui.BringIn(f);
         f.Run("click tab-pose", "set customize-pose on", "click pose-controls");
         return (f, entry);
