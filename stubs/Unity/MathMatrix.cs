@@ -81,7 +81,6 @@ namespace UnityEngine
         }
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
         /// The matrix that places an object at <paramref name="from"/> looking at <paramref name="to"/>.
-        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
 
         public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
         {
@@ -92,7 +91,6 @@ namespace UnityEngine
 
         public float determinant => (float)Det(this, out _);
         public Matrix4x4 inverse => Inverse(this);
-        public static float Determinant(Matrix4x4 m) => m.determinant;
         /// The inverse, or the zero matrix if <paramref name="m"/> is singular (as Unity).
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
