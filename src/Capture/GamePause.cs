@@ -51,13 +51,15 @@ namespace MunShot.Capture
             _logInfo("Photo mode: the game was resumed while photo mode is open; paused it again.");
         }
 
-        // Puts back the pause state Engage found. Nothing happens when not engaged.
+        // Puts back the pause state Engage found, unless the pause menu has opened since: the game then
+        // stays paused as the menu left it, and the menu's Resume resumes it. Nothing happens when not engaged.
         public void Release()
         {
             if (!IsEngaged) return;
             IsEngaged = false;
 
-            if (_viewController != null && _viewController.IsPaused != _wasPaused)
+            if (_viewController != null && _viewController.IsPaused != _wasPaused
+                && GameManager.Instance?.Game?.GlobalGameState?.GetState() != GameState.PauseMenu)
             {
                 _viewController.SetPause(_wasPaused);
                 _logInfo("Photo mode: game resumed.");

@@ -87,10 +87,13 @@ public sealed class PluginTests
         Assert.True(f.PhotoMode.IsOpen);
         Assert.False(menu.IsOpen);
 
-        f.Run("key Escape");
+        f.Run("key Escape", "frames 2");
         Assert.False(f.PhotoMode.IsOpen);
         Assert.True(menu.IsOpen);
         Assert.Contains("Photo Mode", menu.ShownEntries().Select(e => e.DisplayText));
+        Assert.True(FlightScene.Game.ViewController.IsPaused);
+        f.Run("click 10Resume");
+        Assert.False(FlightScene.Game.ViewController.IsPaused);
     }
 
     [Fact]
