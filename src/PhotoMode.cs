@@ -563,9 +563,9 @@ namespace MunShot
                 Status?.Invoke(Localization.Translate("MunShot/Status/NoCamera"));
                 return;
             }
-            Vector3 up = camera.transform.up;
-            // Up is taken from the camera once, when the command is given, and used for every
-            // double.
+            Vector3 up = Planet.UpAt(camera.transform.position, camera.transform.up);
+            // Up is the planet's up at the camera (the camera's own up without a planet), taken once,
+            // when the command is given, and used for every double.
             ForEachToPlace((PhotoSession.Entry entry, out string message) => Session.StandUpright(entry, up, out message),
                 "MunShot/Status/AllUpright");
         }

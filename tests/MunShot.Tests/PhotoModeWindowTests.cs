@@ -206,7 +206,12 @@ public sealed class PhotoModeWindowTests
         entry.Root.rotation = Quaternion.Euler(40, 0, 30);
 
         f.Run("click stand-upright");
-        Assert.True(Vector3.Angle(entry.Root.up, FlightScene.Camera.transform.up) < 1f, entry.Root.up.ToString());
+        // The game's camera looks down at a slant; the double stands on the ground's up all the same.
+        Assert.True(Vector3.Angle(FlightScene.Camera.transform.up, Vector3.up) > 5f);
+        Assert.True(Vector3.Angle(entry.Root.up, Vector3.up) < 0.1f, entry.Root.up.ToString());
+        Quaternion upright = entry.Root.rotation;
+        f.Run("click stand-upright");
+        Assert.True(Quaternion.Angle(upright, entry.Root.rotation) < 0.1f);
         // Half a metre up: close enough to the ground to snap down to it.
         entry.Root.position += Vector3.up * (0.5f - SurfaceSnap.FindBones(entry.Root).Min(b => b.position.y));
         f.Run("click snap-to-surface");
