@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop: runs frames (input, Update, LateUpdate, the UI/render steps, deferred Destroy).
+// Stand-in for Unity's player loop: runs frames (input, Update, the animators, LateUpdate, the UI/render steps, deferred Destroy).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,7 +27,7 @@ namespace Stubs
 
         internal static void Register(MonoBehaviour mb) { mb._seq = ++s_seq; Behaviours.Add(mb); }
 
-        /// <summary>One frame: input edges, time, Start/Update, LateUpdate, the three steps, then pending Destroy()s.</summary>
+        /// <summary>One frame: input edges, time, Start/Update, the animators, LateUpdate, the three steps, then pending Destroy()s.</summary>
         public static void RunFrame()
         {
             InputState.BeginFrame();
@@ -42,6 +42,7 @@ namespace Stubs
             foreach (var b in order)
                 if (!b._started && b.isActiveAndEnabled) { b._started = true; Call(b, "Start"); }
             foreach (var b in order) if (b._started && b.isActiveAndEnabled) Call(b, "Update");
+            Animator.AnimationStep();
             foreach (var b in order) if (b._started && b.isActiveAndEnabled) Call(b, "LateUpdate");
 
             Raise(GameUiStep);

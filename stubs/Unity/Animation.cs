@@ -1,5 +1,7 @@
 // Stand-in for Unity's animation (UnityEngine.Animator, RuntimeAnimatorController, AnimationClip, Avatar, UnityEngine.Playables, UnityEngine.Animations, UnityEngine.Experimental.Animations): clips carry no curves; graphs, playables and parameters hold their settings.
+// An enabled animator with a controller writes the bones under it back to the rig's rest pose in each frame's animation step (before LateUpdate), as a clip holding the rest pose would.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Animations;
 using UnityEngine.Playables;
 
@@ -43,12 +45,24 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public float speed { get; set; } = 1f;
 
+        // The rig's rest pose: the bones under the animator (not its own transform) and their local pose when it was
+        // first given a controller. Instantiate's copy keeps it, the bones remapped to the copy's.
+        Transform[] _restBones;
+        Vector3[] _restPositions;
+        Quaternion[] _restRotations;
+
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get => _controller;
             set
             {
                 _controller = value;
+                if (value != null && _restBones == null)
+                {
+                    _restBones = GetComponentsInChildren<Transform>(true).Where(t => t != transform).ToArray();
+                    _restPositions = _restBones.Select(t => t.localPosition).ToArray();
+                    _restRotations = _restBones.Select(t => t.localRotation).ToArray();
+                }
                 _floats = new Dictionary<string, float>();
                 _floatsOwner = GetInstanceID();
                 if (value != null)
@@ -68,11 +82,27 @@ namespace UnityEngine
         }
         public float GetFloat(string name) => _floats.TryGetValue(name, out float v) ? v : 0f;
 
-        /// <summary>Advances and evaluates the playable graphs that play into this animator.</summary>
+        /// <summary>Writes the bones back to the rest pose, then advances and evaluates the playable graphs that play into this animator.</summary>
         public void Update(float deltaTime)
         {
+            WriteRest();
             foreach (var graph in GraphData.Live.ToArray())
                 if (graph.Outputs.Exists(o => o.Target == this)) graph.Evaluate(deltaTime * speed);
+        }
+
+        void WriteRest()
+        {
+            if (_controller == null || _restBones == null) return;
+            for (int i = 0; i < _restBones.Length; i++)
+                if (_restBones[i] != null) { _restBones[i].localPosition = _restPositions[i]; _restBones[i].localRotation = _restRotations[i]; }
+        }
+
+        /// <summary>The frame's animation step, between Update and LateUpdate: each enabled animator writes its bones.</summary>
+        internal static void AnimationStep()
+        {
+            foreach (var go in Stubs.Engine.Objects.ToArray())
+                foreach (var animator in go.GetComponents<Animator>())
+                    if (animator.isActiveAndEnabled) animator.WriteRest();
         }
     }
 }

@@ -41,6 +41,7 @@ public sealed class PosePlayerTests
     public void HoldSetsRotationsTurnsWhatTheAnimatorWroteAndMovesBones(float time, float held)
     {
         var (animator, player) = EvaKerbal();
+        animator.enabled = false;   // The test writes the head as the game's animation would.
         Transform elbow = Bone(animator, "r_elbow"), head = Bone(animator, "head"), jaw = Bone(animator, "jaw_d");
         Vector3 jawAt = jaw.localPosition;
         var turn = Quaternion.Euler(0, 0, 8);
@@ -68,14 +69,14 @@ public sealed class PosePlayerTests
     {
         var (animator, player) = EvaKerbal();
         var elbow = Bone(animator, "r_elbow");
+        var rest = elbow.localRotation;
         player.Hold(animator, new ClipPose("kerbal_idle", 0), Bones(new() { ["r_elbow"] = Quaternion.Euler(0, 0, -70) }));
         Engine.RunFrame();
 
         player.Release();
-        elbow.localRotation = Quaternion.Euler(0, 0, 15);
         Engine.RunFrame();
 
-        Same(Quaternion.Euler(0, 0, 15), elbow.localRotation);
+        Same(rest, elbow.localRotation);
         Assert.False(player.IsHolding);
         Assert.Null(player.Current);
     }
@@ -168,11 +169,15 @@ public sealed class PosePlayerTests
         Same(Quaternion.Euler(0, 100, 0) * rest, shoulder.localRotation);
 
         Assert.True(f.PhotoMode.HoldPreset(null));
-        shoulder.localRotation = rest;
         f.Run("frames 1");
         Assert.False(entry.Player.IsHolding);
         Assert.Null(entry.Preset);
         Same(rest, shoulder.localRotation);
+
+        // Chosen again, the preset turns the shoulder from what the animator plays, not from its last turn.
+        Assert.True(f.PhotoMode.HoldPreset(Preset(f, "wave")));
+        f.Run("frames 1");
+        Same(Quaternion.Euler(0, 100, 0) * rest, shoulder.localRotation);
     }
 
     [Fact]
