@@ -62,8 +62,11 @@ namespace MunShotHost
                         Frames(1);
                         break;
                     case "set":
-                        if (!Panels.Set(words[1], rest.Substring(words[1].Length).Trim()))
-                            Console.WriteLine(Panels.LastError);
+                        // The name or label can be several words: the longest that names a shown control, the rest the value.
+                        int cut = Math.Max(2, words.Length - 1);
+                        while (!Panels.Set(string.Join(' ', words[1..cut]), string.Join(' ', words[cut..]))
+                               && cut > 2 && Panels.LastError.StartsWith("No control named")) cut--;
+                        if (Panels.LastError != null) Console.WriteLine(Panels.LastError);
                         Frames(1);
                         break;
                     case "menu":

@@ -12,7 +12,7 @@ namespace MunShot.Capture
         /// <summary>
         /// The shape's frame inside a <paramref name="width"/> × <paramref name="height"/> area,
         /// relative to the area's origin. Full, or an area without size, gives the whole area: a
-        /// 1920×1080 area gives (240, 0, 1440, 1080) for Classic4By3 and (0, 130.7, 1920, 822.9) for
+        /// 1920×1080 area gives (240, 0, 1440, 1080) for Classic4By3 and (0, 128.57, 1920, 822.86) for
         /// Cinema21By9.
         /// </summary>
         public static Rect Fit(float width, float height, FrameShape shape)
