@@ -100,9 +100,8 @@ namespace UnityEngine
         /// <summary>The frame's animation step, between Update and LateUpdate: each enabled animator writes its bones.</summary>
         internal static void AnimationStep()
         {
-            foreach (var go in Stubs.Engine.Objects.ToArray())
-                foreach (var animator in go.GetComponents<Animator>())
-                    if (animator.isActiveAndEnabled) animator.WriteRest();
+            foreach (var animator in FindObjectsByType<Animator>(FindObjectsSortMode.None))
+                if (animator.isActiveAndEnabled) animator.WriteRest();
         }
     }
 }
