@@ -252,9 +252,11 @@ namespace MunShot
             // Enabled is part of the check, so a disabled mod ignores the shortcut and the pose
             // lab key.
             bool inFlight = Enabled && Game?.GlobalGameState?.GetState() == GameState.FlightView;
+            /// While a name is being typed, those keys are the text's, not ours.
+            bool typing = (_poseLab is {IsAlive: true} && _poseLab.IsTyping) || (_window is {IsAlive: true} && _window.IsTyping);
             if (inFlight)  /// The shortcut only works in flight.
             {
-                if (MunShotSettings.TogglePhotoMode.Down)
+                if (MunShotSettings.TogglePhotoMode.Down && !typing)
                 {
                     if (_photoMode.IsOpen)
                         _photoMode.Close();
@@ -266,8 +268,6 @@ namespace MunShot
             bool labOpen = _poseLab is {IsAlive: true};
             bool windowAlive = _window is {IsAlive: true};
 
-            /// While a name is being typed, those keys are the text's, not ours.
-            bool typing = (labOpen && _poseLab.IsTyping) || (windowAlive && _window.IsTyping);
             if (_photoMode.IsOpen && MunShotSettings.HideUi.Down && !typing)    /// The panels and handles out of the shot, for the frame.
                 _photoMode.ToggleUiHidden();
 

@@ -221,7 +221,7 @@ namespace MunShot.Cameras
             _nextParticleSearch = Time.unscaledTime + ParticleSearchSeconds;
 
             _particles.Clear();
-            foreach (ParticleSystemRenderer renderer in Object.FindObjectsByType<ParticleSystemRenderer>(FindObjectsInactive.Exclude))
+            foreach (ParticleSystemRenderer renderer in Object.FindObjectsByType<ParticleSystemRenderer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
                 // Renderers with render mode None draw nothing and are left out.
                 if (renderer.renderMode == ParticleSystemRenderMode.None) continue;
@@ -254,7 +254,7 @@ namespace MunShot.Cameras
             _nextKerbalSearch = Time.unscaledTime + KerbalSearchSeconds;
 
             _kerbalParts.Clear();
-            foreach (KSP.Game.Kerbal3DModel model in Object.FindObjectsByType<KSP.Game.Kerbal3DModel>(FindObjectsInactive.Exclude))
+            foreach (KSP.Game.Kerbal3DModel model in Object.FindObjectsByType<KSP.Game.Kerbal3DModel>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
                 // Includes inactive children, and each call refills the list.
                 model.GetComponentsInChildren(true, _kerbalRenderers);

@@ -146,6 +146,8 @@ namespace MunShot.Cameras
             if (startingShot == null)
             {
                 _logError("Photo camera: can't take over the camera, the flight camera has no shot to start from.");
+                // The kerbal's view left above is selected again, so the game's camera is as it was.
+                if (_firstPersonTarget != null) cameraManager.SelectFirstPersonCameraTarget(_firstPersonTarget);
                 return false;
             }
 

@@ -50,13 +50,13 @@ namespace MunShot.Posing
             {
                 // Runs after both merges, so a turn from under is dropped when over rotates the
                 // same bone. For example, a neck turned below and rotated above ends with only the
-                // rotation.
-                turns.Remove(bone);
+                // rotation. Over's own turn for that bone stays; the driver lets the rotation win.
+                if (!over.Turns.ContainsKey(bone)) turns.Remove(bone);
             }
 
             foreach (string bone in over.Turns.Keys)
             {
-                rotations.Remove(bone);
+                if (!over.Rotations.ContainsKey(bone)) rotations.Remove(bone);
             }
 
             // Moves and Positions are merged independently, so a bone can keep an offset from

@@ -353,6 +353,14 @@ namespace MunShot.Posing
       {
         if (posed.Bone == null) continue;
         Quaternion local;
+        // The bone's rotation is taken as the Animator's unless it still holds what was written last.
+        // Read for every bone, so Unedited has it for a bone taken from rest too.
+        var animator = posed.Bone.localRotation;
+        // An angle within 0.01 degrees of the last write means the Animator didn't write the
+        // bone this frame. Reading it back would stack the turn, giving 10 degrees, then 20,
+        // then 30.
+        if (!posed.HasWritten || Quaternion.Angle(animator, posed.Written) > 0.01f)
+          posed.Animated = animator;
         // Rest takes precedence over a pose, and a pose over a turn. The turn is ignored whenever
         // either is present.
         if (posed.FromRest)
@@ -365,13 +373,6 @@ namespace MunShot.Posing
         }
         else
         {
-          // The bone's rotation is taken as the Animator's unless it still holds what was written last.
-          var animator = posed.Bone.localRotation;
-          // An angle within 0.01 degrees of the last write means the Animator didn't write the
-          // bone this frame. Reading it back would stack the turn, giving 10 degrees, then 20,
-          // then 30.
-          if (!posed.HasWritten || Quaternion.Angle(animator, posed.Written) > 0.01f)
-            posed.Animated = animator;
           local = posed.Turn * posed.Animated;
         }
 

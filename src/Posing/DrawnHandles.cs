@@ -26,6 +26,7 @@ internal sealed class DrawnHandles : ManipulationHandles
     private readonly GameObject _moveGroup;
     private readonly GameObject _rotateGroup;
     private HandleMode _mode;
+    private readonly Material[] _materials = new Material[3];
 
     public override Transform? Root => _root != null ? _root.transform : null;
 
@@ -39,7 +40,7 @@ internal sealed class DrawnHandles : ManipulationHandles
 
         for (var axis = 0; axis < 3; axis++)
         {
-            var material = OverlayMaterial(AxisColors[axis]);
+            var material = _materials[axis] = OverlayMaterial(AxisColors[axis]);
 
             var direction = Axis(axis);
             // The arrow runs from the origin 1.2 local units along its axis; Follow's scale turns
@@ -156,6 +157,8 @@ internal sealed class DrawnHandles : ManipulationHandles
         {
             Object.Destroy(_root);
         }
+        // The line materials are this set's own, so they go with it.
+        foreach (var material in _materials) Object.Destroy(material);
     }
 
     private static Vector3 Axis(int axis) => axis switch

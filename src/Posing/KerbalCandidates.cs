@@ -60,7 +60,7 @@ namespace MunShot.Posing
             var withoutInfo = 0;
             var notAboardAnything = 0;
             // Inactive models are never candidates.
-            var models = UnityEngine.Object.FindObjectsByType<Kerbal3DModel>(FindObjectsInactive.Exclude);
+            var models = UnityEngine.Object.FindObjectsByType<Kerbal3DModel>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             foreach (var model in models)
             {
                 if (!model.CharacterExists || model.ThisKerbalInfo == null)

@@ -111,12 +111,12 @@ namespace MunShot.Tools {
             }
         }
 
-        /// <summary>Whether a point (top-left origin screen pixels) is over the panel.</summary>
+        /// <summary>Whether a point (bottom-left origin screen pixels, as Mouse.Position) is over the panel.</summary>
         public bool IsPointerOver(Vector2 screen) {
             if (!IsOpen || _shell?.panel == null) {
                 return false;
             }
-            // ScreenToPanel takes screen coordinates with a bottom-left origin.
+            // Screen y counts up from the bottom, panel y down from the top, so the point is flipped.
             Vector2 panelPoint = RuntimePanelUtils.ScreenToPanel(_shell.panel, new Vector2(screen.x, Screen.height - screen.y));
             return _shell.worldBound.Contains(panelPoint);
         }

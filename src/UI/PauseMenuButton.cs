@@ -107,7 +107,8 @@ internal sealed class PauseMenuButton
 
         if (entry == null || action == null)
         {
-            _logger.LogError($"Photo mode: the pause menu's '{TemplateName}' button no longer has {(entry == null ? nameof(ESCMenuActionElements) : nameof(UIAction_Void_Button))}; no Photo Mode button.");
+            if (!_reportedMissing)
+                _logger.LogError($"Photo mode: the pause menu's '{TemplateName}' button no longer has {(entry == null ? nameof(ESCMenuActionElements) : nameof(UIAction_Void_Button))}; no Photo Mode button.");
             // The half-made copy is removed so no dead entry stays in the menu.
             Object.Destroy(button);
             _reportedMissing = true;

@@ -46,7 +46,7 @@ namespace KSP.Game
         /// <summary>Looks through a kerbal in the scene; false when no built kerbal has that name.</summary>
         public bool SelectFirstPersonCameraTarget(FirstPersonCameraTarget target)
         {
-            foreach (var model in FindObjectsByType<Kerbal3DModel>(FindObjectsInactive.Exclude))
+            foreach (var model in FindObjectsByType<Kerbal3DModel>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                 if (target != null && model.CharacterExists && model.ThisKerbalInfo?.Attributes.GetFullName() == target.KerbalName)
                 {
                     ActiveFirstPersonCameraTarget = target;

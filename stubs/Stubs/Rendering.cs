@@ -29,7 +29,7 @@ namespace Stubs
             s_camera = null;
             s_passes = new List<(string, int)>();
             // Redux's volumetric plumes are part of the game, with their own hook (one renderer).
-            foreach (var old in Object.FindObjectsByType<VolumetricPlumeRenderer>(FindObjectsInactive.Include)) Object.DestroyImmediate(old.gameObject);
+            foreach (var old in Object.FindObjectsByType<VolumetricPlumeRenderer>(FindObjectsInactive.Include, FindObjectsSortMode.None)) Object.DestroyImmediate(old.gameObject);
             new GameObject("Redux volumetric plumes").AddComponent<VolumetricPlumeRenderer>();
             Texture2D.ScreenSource = ScreenPixel;
         }

@@ -110,7 +110,7 @@ namespace UnityEngine
             return n;
         }
         static System.Collections.Generic.IEnumerable<Camera> Enabled() =>
-            FindObjectsByType<Camera>(FindObjectsInactive.Exclude).Where(c => c.isActiveAndEnabled);
+            FindObjectsByType<Camera>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled);
     }
 
     /// <summary>The game window's size in pixels (1920x1080).</summary>

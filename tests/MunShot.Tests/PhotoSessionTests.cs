@@ -188,7 +188,7 @@ public sealed class PhotoSessionTests
         Assert.Empty(_session.Entries);
         Assert.Null(_session.Selected);
         Assert.False(Hidden(FlightScene.EvaKerbal));
-        Assert.DoesNotContain(Object.FindObjectsByType<Kerbal3DModel>(FindObjectsInactive.Include), m => m.name.StartsWith("MunShot double"));
+        Assert.DoesNotContain(Object.FindObjectsByType<Kerbal3DModel>(FindObjectsInactive.Include, FindObjectsSortMode.None), m => m.name.StartsWith("MunShot double"));
 
         // A new factory still has to load; the session closes before the prefabs arrive.
         var fresh = new PhotoSession(new PhotoDoubleFactory(m => _errors.Add(m)), NewPosePlayer, m => _info.Add(m), m => _errors.Add(m));

@@ -178,6 +178,13 @@ public sealed class PosePlayerTests
         Assert.True(f.PhotoMode.HoldPreset(Preset(f, "wave")));
         f.Run("frames 1");
         Same(Quaternion.Euler(0, 100, 0) * rest, shoulder.localRotation);
+
+        // Bones alone go over the folded jetpack's; one both rotated and turned keeps its rotation.
+        var both = new PosePreset("both", "Both", null, null, Bones(new() { ["r_shoulder"] = Quaternion.Euler(0, 0, -70) },
+            new() { ["r_shoulder"] = Quaternion.Euler(0, 100, 0) }));
+        Assert.True(f.PhotoMode.HoldPreset(both));
+        f.Run("frames 1");
+        Same(Quaternion.Euler(0, 0, -70), shoulder.localRotation);
     }
 
     [Fact]
