@@ -632,7 +632,7 @@ namespace MunShot
             Look.DepthOfField = true;
             // Infinity passes through unclamped to mean focus at infinity. Finite distances are
             // held between 0.3 m and 5 km. Any focus change turns depth of field on.
-            Look.FocusDistance = float.IsPositiveInfinity(metres) ? metres : Mathf.Clamp(metres, 0.3f, 5000f);
+            Look.FocusDistance = float.IsPositiveInfinity(metres) ? metres : Mathf.Clamp(metres, PhotoLook.MinFocusDistance, PhotoLook.MaxFocusDistance);
             RaiseChanged();
         }
 
@@ -642,7 +642,7 @@ namespace MunShot
                 return;
             if (!Lights.CanAdd)
             {
-                Status?.Invoke(Localization.Format("MunShot/Status/LightsFull", 4));
+                Status?.Invoke(Localization.Format("MunShot/Status/LightsFull", PhotoLights.MaxLights));
                 return;
             }
             Camera? camera = CurrentCamera();
@@ -701,7 +701,7 @@ namespace MunShot
                 return;
             if (!Effects.CanAdd)
             {
-                Status?.Invoke(Localization.Format("MunShot/Status/EffectsFull", 8));
+                Status?.Invoke(Localization.Format("MunShot/Status/EffectsFull", PhotoEffects.MaxEffects));
                 return;
             }
             Camera? camera = CurrentCamera();
@@ -773,25 +773,25 @@ namespace MunShot
         {
             // Exposure is in stops, held within ±3. Contrast, saturation and warmth are held
             // within ±100.
-            Look.Exposure = Mathf.Clamp(stops, -3f, 3f);
+            Look.Exposure = Mathf.Clamp(stops, -PhotoLook.MaxExposure, PhotoLook.MaxExposure);
             RaiseChanged();
         }
 
         public void SetContrast(float amount)
         {
-            Look.Contrast = Mathf.Clamp(amount, -100f, 100f);
+            Look.Contrast = Mathf.Clamp(amount, -PhotoLook.MaxColorAdjustment, PhotoLook.MaxColorAdjustment);
             RaiseChanged();
         }
 
         public void SetSaturation(float amount)
         {
-            Look.Saturation = Mathf.Clamp(amount, -100f, 100f);
+            Look.Saturation = Mathf.Clamp(amount, -PhotoLook.MaxColorAdjustment, PhotoLook.MaxColorAdjustment);
             RaiseChanged();
         }
 
         public void SetWarmth(float amount)
         {
-            Look.Warmth = Mathf.Clamp(amount, -100f, 100f);
+            Look.Warmth = Mathf.Clamp(amount, -PhotoLook.MaxColorAdjustment, PhotoLook.MaxColorAdjustment);
             RaiseChanged();
         }
 
@@ -863,7 +863,7 @@ namespace MunShot
         {
             Look.DepthOfField = true;
             // Held between f/1.4 and f/22. Setting an aperture turns depth of field on.
-            Look.Aperture = Mathf.Clamp(fNumber, 1.4f, 22f);
+            Look.Aperture = Mathf.Clamp(fNumber, PhotoLook.MinAperture, PhotoLook.MaxAperture);
             RaiseChanged();
         }
 
@@ -889,7 +889,7 @@ namespace MunShot
             float distance = Vector3.Dot(bounds.center - camera.transform.position, camera.transform.forward);
             // 0.3 m is the nearest focus SetFocusDistance allows. Anything less means the double
             // is behind the camera or too close to focus on.
-            if (distance < 0.3f)
+            if (distance < PhotoLook.MinFocusDistance)
             {
                 Status?.Invoke(Localization.Format("MunShot/Status/FocusBehind", name));
                 return;
@@ -1051,12 +1051,12 @@ namespace MunShot
                 return false;
             Vector3 position = camera.transform.position;
             // Trigger colliders don't count as ground.
-            if (Physics.CheckSphere(position, 2f, SurfaceSnap.GroundLayers, QueryTriggerInteraction.Ignore))
+            if (Physics.CheckSphere(position, PhotoCamera.UpCloseRange, SurfaceSnap.GroundLayers, QueryTriggerInteraction.Ignore))
                 return true;
             foreach (PhotoSession.Entry entry in Session.Entries)
             {
                 // SqrDistance is 0 inside the bounds and is compared with 2 m squared, which is 4.
-                if (PhotoSession.BoundsOf(entry, out Bounds bounds) && bounds.SqrDistance(position) < 4f)
+                if (PhotoSession.BoundsOf(entry, out Bounds bounds) && bounds.SqrDistance(position) < PhotoCamera.UpCloseRange * PhotoCamera.UpCloseRange)
                     return true;
             }
             return false;

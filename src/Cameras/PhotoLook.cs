@@ -327,7 +327,7 @@ namespace MunShot.Cameras
 			Set(_lensDistortion.intensity, bends, intensity);
 			// At 0.5 intensity the scale is about 1.13; at full intensity it is about 1.37.
 			Set(_lensDistortion.scale, bends, FillingScale(intensity));
-			Set(_lensDistortion.center, bends, new Vector2(0.5f, 0.5f));
+			Set(_lensDistortion.center, bends, Middle);
 			Set(_lensDistortion.xMultiplier, bends, 1f);
 			Set(_lensDistortion.yMultiplier, bends, 1f);
 
@@ -340,7 +340,7 @@ namespace MunShot.Cameras
 			Set(_vignette.intensity, vignette > 0f, vignette);
 			Set(_vignette.smoothness, vignette > 0f, VignetteSmoothness);
 			Set(_vignette.color, vignette > 0f, Color.black);
-			Set(_vignette.center, vignette > 0f, new Vector2(0.5f, 0.5f));
+			Set(_vignette.center, vignette > 0f, Middle);
 			Set(_vignette.rounded, vignette > 0f, false);
 
 			// Each colour setting sits on this volume only when it's off zero, so the game's own volumes aren't overridden for nothing.

@@ -549,8 +549,7 @@ namespace MunShot.Posing
             if (!any) return;
             _handlesRequested = true;
             var generation = _generation;
-            int countAtStart = 8;
-            ManipulationHandles.Create(countAtStart, _logInfo, _logError, handles =>
+            ManipulationHandles.Create(HandlesCamera.Layer, _logInfo, _logError, handles =>
             {
                 if (generation != _generation || _handles != null)
                 {

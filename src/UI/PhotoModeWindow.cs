@@ -374,10 +374,10 @@ namespace MunShot.UI
 
             // Colour sliders are linear and centred on zero: exposure runs from −3 to +3, the
             // others from −100 to +100.
-            _exposure = ColorSlider(root, "exposure", 3f, _photoMode.SetExposure);
-            _contrast = ColorSlider(root, "contrast", 100f, _photoMode.SetContrast);
-            _saturation = ColorSlider(root, "saturation", 100f, _photoMode.SetSaturation);
-            _warmth = ColorSlider(root, "warmth", 100f, _photoMode.SetWarmth);
+            _exposure = ColorSlider(root, "exposure", PhotoLook.MaxExposure, _photoMode.SetExposure);
+            _contrast = ColorSlider(root, "contrast", PhotoLook.MaxColorAdjustment, _photoMode.SetContrast);
+            _saturation = ColorSlider(root, "saturation", PhotoLook.MaxColorAdjustment, _photoMode.SetSaturation);
+            _warmth = ColorSlider(root, "warmth", PhotoLook.MaxColorAdjustment, _photoMode.SetWarmth);
             _chooseFilter = Required<Button>(root, "choose-filter");
 
             BindInk(root);
@@ -395,8 +395,8 @@ namespace MunShot.UI
             if (_fieldOfView != null)
             {
                 // Field of view is in degrees, on a linear slider, unlike the logarithmic ones.
-                _fieldOfView.lowValue = 10f;
-                _fieldOfView.highValue = 140f;
+                _fieldOfView.lowValue = PhotoCamera.MinFieldOfView;
+                _fieldOfView.highValue = PhotoCamera.MaxFieldOfView;
                 _fieldOfView.RegisterValueChangedCallback(change =>
                 {
                     _photoMode.Camera.FieldOfView = change.newValue;
@@ -443,7 +443,7 @@ namespace MunShot.UI
             _effectMoment?.RegisterValueChangedCallback(change =>
                 _photoMode.ChangeEffect(effect => effect.Moment = change.newValue));
             _effectSize?.RegisterValueChangedCallback(change =>
-                _photoMode.ChangeEffect(effect => effect.Size = ValueAt(change.newValue, 0.1f, 5f)));
+                _photoMode.ChangeEffect(effect => effect.Size = ValueAt(change.newValue, PhotoEffect.MinSize, PhotoEffect.MaxSize)));
         }
 
         void BindInk(VisualElement root)
@@ -507,14 +507,14 @@ namespace MunShot.UI
             _lightColor?.RegisterValueChangedCallback(change =>
                 _photoMode.ChangeLight(light => light.Color = change.newValue));
             _lightBrightness?.RegisterValueChangedCallback(change =>
-                _photoMode.ChangeLight(light => light.Brightness = ValueAt(change.newValue, 0.1f, 8f)));
+                _photoMode.ChangeLight(light => light.Brightness = ValueAt(change.newValue, PhotoLight.MinBrightness, PhotoLight.MaxBrightness)));
             _lightRange?.RegisterValueChangedCallback(change =>
-                _photoMode.ChangeLight(light => light.Range = ValueAt(change.newValue, 1f, 200f)));
+                _photoMode.ChangeLight(light => light.Range = ValueAt(change.newValue, PhotoLight.MinRange, PhotoLight.MaxRange)));
 
             if (_spotAngle != null)
             {
-                _spotAngle.lowValue = 5f;
-                _spotAngle.highValue = 150f;
+                _spotAngle.lowValue = PhotoLight.MinSpotAngle;
+                _spotAngle.highValue = PhotoLight.MaxSpotAngle;
                 _spotAngle.RegisterValueChangedCallback(change =>
                     _photoMode.ChangeLight(light => light.SpotAngle = change.newValue));
             }
@@ -900,8 +900,8 @@ namespace MunShot.UI
                 _lightColor.value = light.Color;
             }
 
-            _lightBrightness?.SetValueWithoutNotify(SliderAt(light.Brightness, 0.1f, 8f));
-            _lightRange?.SetValueWithoutNotify(SliderAt(light.Range, 1f, 200f));
+            _lightBrightness?.SetValueWithoutNotify(SliderAt(light.Brightness, PhotoLight.MinBrightness, PhotoLight.MaxBrightness));
+            _lightRange?.SetValueWithoutNotify(SliderAt(light.Range, PhotoLight.MinRange, PhotoLight.MaxRange));
             _spotAngle?.SetValueWithoutNotify(light.SpotAngle);
             _kerbalsOnly?.SetValueWithoutNotify(light.KerbalsOnly);
 
@@ -930,7 +930,7 @@ namespace MunShot.UI
                 _effectMoment.SetValueWithoutNotify(effect.Moment);
             }
 
-            _effectSize?.SetValueWithoutNotify(SliderAt(effect.Size, 0.1f, 5f));
+            _effectSize?.SetValueWithoutNotify(SliderAt(effect.Size, PhotoEffect.MinSize, PhotoEffect.MaxSize));
             _model.EffectMomentText = effect.Moment.ToString("0.00", CultureInfo.CurrentCulture) + " " + Units.SymbolSeconds;
             // Sizes under 1 get two decimals: 0.25 reads "×0.25" and 2.5 reads "×2.5".
             _model.EffectSizeText = "×" + effect.Size.ToString(effect.Size < 1f ? "0.00" : "0.0", CultureInfo.CurrentCulture);
@@ -964,8 +964,8 @@ namespace MunShot.UI
         {
             _depthOfField?.SetValueWithoutNotify(look.DepthOfField);
             // On the log curve, slider 0.5 sits at 0.3 × √(5000 / 0.3), about 38.7 m.
-            _focusDistance?.SetValueWithoutNotify(SliderAt(look.FocusDistance, 0.3f, 5000f));
-            _blur?.SetValueWithoutNotify(SliderAt(look.Aperture, 22f, 1.4f));
+            _focusDistance?.SetValueWithoutNotify(SliderAt(look.FocusDistance, PhotoLook.MinFocusDistance, PhotoLook.MaxFocusDistance));
+            _blur?.SetValueWithoutNotify(SliderAt(look.Aperture, PhotoLook.MaxAperture, PhotoLook.MinAperture));
             _model.FocusDistanceText = FocusDistanceText(look.FocusDistance);
             _model.ApertureText = "f/" + look.Aperture.ToString("0.#", CultureInfo.CurrentCulture);
         }
@@ -981,14 +981,14 @@ namespace MunShot.UI
 
         // Logarithmic; the far end of the slider is infinity.
         static float FocusDistanceAt(float slider)
-            => slider >= 1f ? float.PositiveInfinity : ValueAt(slider, 0.3f, 5000f);
+            => slider >= 1f ? float.PositiveInfinity : ValueAt(slider, PhotoLook.MinFocusDistance, PhotoLook.MaxFocusDistance);
 
         /// <summary>
         /// The range runs from 22 down to 1.4, so moving the blur slider right opens the aperture:
         /// 0 gives f/22, 1 gives f/1.4 and 0.5 gives about f/5.5. ValueAt works the same when from
         /// is above to.
         /// </summary>
-        static float ApertureAt(float slider) => ValueAt(slider, 22f, 1.4f);
+        static float ApertureAt(float slider) => ValueAt(slider, PhotoLook.MaxAperture, PhotoLook.MinAperture);
 
         // 0..1 → from..to along a log curve: every one of these spans an order of magnitude or
         // two, and a linear slider puts the normal range in its last quarter.
