@@ -85,11 +85,11 @@ namespace MunShot.Cameras
                     IPhysicsSpaceProvider physicsSpace = GameManager.Instance?.Game?.UniverseView?.PhysicsSpace;
                     if (physicsSpace == null || vessel.SimulationObject == null || vessel.SimulationObject.IsDestroyedOrBeingDestroyed)
                     {
-                        return (Vector3?)null;
+                        return null;
                     }
 
                     // The game's position is narrowed to a float Vector3 in physics space.
-                    return (Vector3?)(Vector3)physicsSpace.PositionToPhysics(vessel.CenterOfMass);
+                    return (Vector3)physicsSpace.PositionToPhysics(vessel.CenterOfMass);
                 });
         }
     }

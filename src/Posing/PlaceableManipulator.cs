@@ -98,7 +98,7 @@ namespace MunShot.Posing
             _drag == Drag.Box && ((_boxEnd - _boxStart).magnitude >= BoxThreshold)
                 ? Rect.MinMaxRect(Mathf.Min(_boxStart.x, _boxEnd.x), Mathf.Min(_boxStart.y, _boxEnd.y),
                     Mathf.Max(_boxStart.x, _boxEnd.x), Mathf.Max(_boxStart.y, _boxEnd.y))
-                : (Rect?)null;
+                : null;
 
         public PlaceableManipulator(PhotoSession session, IReadOnlyList<IPlaceableSet> sets, IScreenLens lens,
                                     Action<string> logInfo, Action<string> logError)
@@ -142,8 +142,7 @@ namespace MunShot.Posing
             // placed.
             if (_waitingFor != null && _waitingFor.IsPlaceable)
             {
-                var now = _waitingFor;
-                SelectOnly(now);
+                SelectOnly(_waitingFor);
             }
 
             ShowMode();

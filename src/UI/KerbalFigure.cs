@@ -26,9 +26,7 @@ internal sealed class KerbalFigure : VisualElement
 
         foreach (var joint in PoseJoints.All)
         {
-            var picked = joint;
-
-            var dot = new Button(() => JointClicked?.Invoke(picked))
+            var dot = new Button(() => JointClicked?.Invoke(joint))
             {
                 name = "joint-" + joint.Id
             };

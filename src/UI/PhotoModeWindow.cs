@@ -202,7 +202,7 @@ namespace MunShot.UI
             if (_selectionBox == null || _root?.panel == null) return;
 
             // Closing photo mode hides the box even if a drag was under way.
-            Rect? box = _photoMode.IsOpen ? _photoMode.Manipulator.SelectionBox : (Rect?)null;
+            Rect? box = _photoMode.IsOpen ? _photoMode.Manipulator.SelectionBox : null;
             if (!box.HasValue)
             {
                 SetShown(_selectionBox, false);
@@ -769,15 +769,13 @@ namespace MunShot.UI
             _kerbalList.Clear();
             foreach (PhotoSession.Entry entry in session.Entries)
             {
-                PhotoSession.Entry chosen = entry;
-
                 var row = new VisualElement();
                 row.AddToClassList("pm-item-row");
 
                 Button select = Item(entry.IsReady ? entry.Double.Source.Name : entry.Double.Source.Name + "…", entry == selected,
-                    () => _photoMode.Select(chosen));
+                    () => _photoMode.Select(entry));
 
-                var remove = new Button(() => _photoMode.Remove(chosen)) { text = "×" };
+                var remove = new Button(() => _photoMode.Remove(entry)) { text = "×" };
                 remove.AddToClassList("pm-remove");
 
                 row.Add(select);
@@ -815,8 +813,7 @@ namespace MunShot.UI
             PosePreset current = ready ? selected.Preset : null;
             foreach (PosePreset choice in _poseChoices)
             {
-                PosePreset chosen = choice;
-                Button button = Item(PoseLabel(chosen), ready && chosen == current, () => _photoMode.HoldPreset(chosen));
+                Button button = Item(PoseLabel(choice), ready && choice == current, () => _photoMode.HoldPreset(choice));
                 button.SetEnabled(ready);
                 _poseList.Add(button);
             }
@@ -829,8 +826,7 @@ namespace MunShot.UI
             _orbitList.Clear();
             foreach (OrbitTarget target in _photoMode.OrbitTargets)
             {
-                OrbitTarget chosen = target;
-                _orbitList.Add(Item(target.Name, camera.Target == target, () => _photoMode.SetOrbitTarget(chosen)));
+                _orbitList.Add(Item(target.Name, camera.Target == target, () => _photoMode.SetOrbitTarget(target)));
             }
         }
 
@@ -857,14 +853,12 @@ namespace MunShot.UI
             list.Clear();
             foreach (T item in set.All)
             {
-                T chosen = item;
-
                 var row = new VisualElement();
                 row.AddToClassList("pm-item-row");
 
-                Button pick = Item(name(item), item == set.Selected, () => select(chosen));
+                Button pick = Item(name(item), item == set.Selected, () => select(item));
 
-                var remove_button = new Button(() => remove(chosen)) { text = "×" };
+                var remove_button = new Button(() => remove(item)) { text = "×" };
                 remove_button.AddToClassList("pm-remove");
 
                 row.Add(pick);
@@ -1043,8 +1037,7 @@ namespace MunShot.UI
                 {
                     if (PhotoEffectSpec.Of(kind).Group != group) continue;
 
-                    PhotoEffectKind chosen = kind;
-                    menu.AddItem(PhotoMode.EffectKindName(kind), false, () => _photoMode.AddEffect(chosen));
+                    menu.AddItem(PhotoMode.EffectKindName(kind), false, () => _photoMode.AddEffect(kind));
                 }
             }
 
@@ -1059,8 +1052,7 @@ namespace MunShot.UI
             var menu = new GenericDropdownMenu();
             foreach (PhotoFilter filter in (PhotoFilter[])Enum.GetValues(typeof(PhotoFilter)))
             {
-                PhotoFilter chosen = filter;
-                menu.AddItem(PhotoMode.FilterName(filter), filter == _photoMode.Look.Filter, () => _photoMode.SetFilter(chosen));
+                menu.AddItem(PhotoMode.FilterName(filter), filter == _photoMode.Look.Filter, () => _photoMode.SetFilter(filter));
             }
 
             menu.DropDown(_chooseFilter.worldBound, _chooseFilter, DropdownMenuSizeMode.Auto);
@@ -1079,8 +1071,7 @@ namespace MunShot.UI
 
             foreach (KerbalCandidate candidate in candidates)
             {
-                KerbalCandidate chosen = candidate;
-                menu.AddItem(candidate.Name, false, () => _photoMode.Bring(chosen));
+                menu.AddItem(candidate.Name, false, () => _photoMode.Bring(candidate));
             }
 
             return true;
