@@ -128,17 +128,17 @@ namespace MunShot.Cameras
             foreach (IFilterHook hook in _hooks) hook.Camera = camera;
 
             // The body the camera is around.
-            KSP.Sim.impl.CelestialBodyComponent ship = Planet.Orbited();
+            KSP.Sim.impl.CelestialBodyComponent body = Planet.Orbited();
 
-            Vector3 up = Planet.UpAt(ship, camera.transform.position, Vector3.up);
+            Vector3 up = Planet.UpAt(body, camera.transform.position, Vector3.up);
             _celShading.Up = up;
             _celOutlines.Up = up;
             _ink.Up = up;
 
             // The planet as a sphere, and how high above it the camera is.
-            bool visible = Planet.Find(ship, out Vector3 center, out double planetRadius, out double skyRadius);
+            bool found = Planet.Find(body, out Vector3 center, out double planetRadius, out double skyRadius);
             // Zero when the planet isn't found, so the filters get a zero radius.
-            Vector4 planet = visible ? new Vector4(center.x, center.y, center.z, (float)planetRadius) : Vector4.zero;
+            Vector4 planet = found ? new Vector4(center.x, center.y, center.z, (float)planetRadius) : Vector4.zero;
             _celOutlines.Planet = planet;
             _ink.Planet = planet;
 
@@ -148,11 +148,11 @@ namespace MunShot.Cameras
             // This is 0 with no planet and 1 when the sky radius isn't positive. Otherwise it
             // eases up across 0.6 to 1 of the sky radius. With a 70 km sky radius the bands start
             // at 42 km of height, reach 0.5 at 56 km and reach 1 at 70 km.
-            _celEffects.SkyBands = !visible ? 0f
+            _celEffects.SkyBands = !found ? 0f
                 : skyRadius <= 0d ? 1f
                 : Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(SkyBandsFrom * (float)skyRadius, (float)skyRadius, height));
 
-            _effects.CloudsShown = Planet.CloudsShown(camera, ship);
+            _effects.CloudsShown = Planet.CloudsShown(camera, body);
 
             // The same planet seen from the far camera, handed over only when
             // the far camera is outside the drawn body.
@@ -173,7 +173,7 @@ namespace MunShot.Cameras
             // Otherwise the far look, eye, planet, body and sea stay at identity, zero, null and
             // false.
             if (farCamera != null
-                && Planet.FindDrawn(ship, out Vector3 drawCenter, out float drawRadius, out farMetres, out Renderer drawBody, out bool drawSea)
+                && Planet.FindDrawn(body, out Vector3 drawCenter, out float drawRadius, out farMetres, out Renderer drawBody, out bool drawSea)
                 && Vector3.Distance(farCamera.transform.position, drawCenter) > drawRadius)
             {
                 // The inverse of the far camera's view-projection without the GPU adjustment,
@@ -189,7 +189,7 @@ namespace MunShot.Cameras
             ShowFar(_ink, farLook, farEye, farPlanet, farMetres, farBody, farSea, farViewProjection);
 
             // The same list instance is handed over every time and refilled in place.
-            Planet.FindDrawnBodies(ship, _farBodies);
+            Planet.FindDrawnBodies(body, _farBodies);
             _scene.FarBodies = farCamera != null ? _farBodies : null;
             _scene.FarViewProjection = farViewProjection;
         }
@@ -235,7 +235,7 @@ namespace MunShot.Cameras
         const float ParticleSearchSeconds = 0.5f;
 
         float _nextKerbalSearch;
-        readonly System.Collections.Generic.List<(Renderer Renderer, bool Fore)> _kerbalParts =
+        readonly System.Collections.Generic.List<(Renderer Renderer, bool Hair)> _kerbalParts =
             new System.Collections.Generic.List<(Renderer, bool)>();
         readonly System.Collections.Generic.List<Renderer> _kerbalRenderers =
             new System.Collections.Generic.List<Renderer>();
@@ -247,7 +247,7 @@ namespace MunShot.Cameras
 
         // The kerbals' eye balls and dark hair renderers, for the ink to
         // outline. Searched for once a second rather than every frame.
-        System.Collections.Generic.IReadOnlyList<(Renderer Renderer, bool Fore)> FindKerbalParts()
+        System.Collections.Generic.IReadOnlyList<(Renderer Renderer, bool Hair)> FindKerbalParts()
         {
             if (Time.unscaledTime < _nextKerbalSearch) return _kerbalParts;
 

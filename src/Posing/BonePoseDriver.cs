@@ -19,7 +19,7 @@ namespace MunShot.Posing
     /// both placed and moved ends at the placed position plus its offsets.
     /// </summary>
     private readonly List<(Transform Bone, Vector3 Position)> _placed = new();
-    private readonly List<(Transform Bone, Vector3 Position)> _moves = new();
+    private readonly List<(Transform Bone, Vector3 Offset)> _moves = new();
     private readonly List<(Transform Bone, Vector3 Offset)> _slides = new();
     /// <summary>
     /// These are rebuilt by Combine. The matching "Before" dictionaries keep the previous entries
@@ -177,10 +177,10 @@ namespace MunShot.Posing
       CopyUnedited();
 
       // The mesh draws the stand-in in place of the neck.
-      var bones2 = (Transform[])bones.Clone();
+      var withStandIn = (Transform[])bones.Clone();
       // Only the neck's entry changes; every other entry still points at the real bones.
-      bones2[index] = _standInNeck;
-      mesh.bones = bones2;
+      withStandIn[index] = _standInNeck;
+      mesh.bones = withStandIn;
     }
 
     private SkinnedMeshRenderer _keptMesh;
@@ -355,12 +355,12 @@ namespace MunShot.Posing
         Quaternion local;
         // The bone's rotation is taken as the Animator's unless it still holds what was written last.
         // Read for every bone, so Unedited has it for a bone taken from rest too.
-        var animator = posed.Bone.localRotation;
+        var animated = posed.Bone.localRotation;
         // An angle within 0.01 degrees of the last write means the Animator didn't write the
         // bone this frame. Reading it back would stack the turn, giving 10 degrees, then 20,
         // then 30.
-        if (!posed.HasWritten || Quaternion.Angle(animator, posed.Written) > 0.01f)
-          posed.Animated = animator;
+        if (!posed.HasWritten || Quaternion.Angle(animated, posed.Written) > 0.01f)
+          posed.Animated = animated;
         // Rest takes precedence over a pose, and a pose over a turn. The turn is ignored whenever
         // either is present.
         if (posed.FromRest)

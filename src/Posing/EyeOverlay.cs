@@ -218,13 +218,13 @@ namespace MunShot.Posing
                 // At the outer ring sin(asin(size)) / size is 1, so the image reaches exactly to
                 // the cap's edge. With size 0.5, ring 4 of 8 is at 15° and sin 15° / 0.5 ≈ 0.518
                 // of the image's radius.
-                var layer = UnityEngine.Mathf.Sin(angle) / size;
+                var reach = UnityEngine.Mathf.Sin(angle) / size;
                 for (var segment = 0; segment < Segments; segment++)
                 {
                     var around = 2 * MathF.PI * segment / Segments;
                     var tangent = ViewerRight * MathF.Cos(around) + Up * MathF.Sin(around);
                     vertices.Add((Gaze * MathF.Cos(angle) + tangent * MathF.Sin(angle)) * radius);
-                    uv.Add(new(0.5f + 0.5f * layer * UnityEngine.Mathf.Cos(around), 0.5f + 0.5f * layer * UnityEngine.Mathf.Sin(around)));
+                    uv.Add(new(0.5f + 0.5f * reach * UnityEngine.Mathf.Cos(around), 0.5f + 0.5f * reach * UnityEngine.Mathf.Sin(around)));
                 }
             }
             var triangles = new List<int>();

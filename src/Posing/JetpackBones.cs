@@ -72,10 +72,10 @@ namespace MunShot.Posing
                 if (bone.name.StartsWith(BonePrefix + JetpackPrefix, StringComparison.Ordinal))
                 {
                     // Keys drop "bone_kerbal_", so "bone_kerbal_eva_x" is stored as "eva_x".
-                    var short_ = bone.name.Substring(BonePrefix.Length);
-                    if (short_ == AttachPoint) continue;
-                    rotations[short_] = bone.localRotation;
-                    positions[short_] = bone.localPosition;
+                    var key = bone.name.Substring(BonePrefix.Length);
+                    if (key == AttachPoint) continue;
+                    rotations[key] = bone.localRotation;
+                    positions[key] = bone.localPosition;
                 }
             }
             // A pose with no jetpack bones isn't cached.

@@ -583,8 +583,8 @@ namespace MunShot.Posing
             // not on EVA, contribute nothing.
             if (candidate.Model == null || !candidate.Model.IsEVAKerbal) return null;
 
-            KSP.Sim.impl.VesselBehavior maybe = candidate.Model.GetComponentInParent<KSP.Sim.impl.VesselBehavior>();
-            return maybe != null ? maybe.transform : null;
+            KSP.Sim.impl.VesselBehavior behaviour = candidate.Model.GetComponentInParent<KSP.Sim.impl.VesselBehavior>();
+            return behaviour != null ? behaviour.transform : null;
         }
 
         /// <summary>
@@ -607,19 +607,19 @@ namespace MunShot.Posing
         /// </summary>
         private static UnityEngine.Transform PhysicsSpaceFor(KerbalCandidate candidate)
         {
-            KSP.Sim.impl.VesselBehavior maybe = candidate.InScene && candidate.Model != null
+            KSP.Sim.impl.VesselBehavior behaviour = candidate.InScene && candidate.Model != null
                 ? candidate.Model.GetComponentInParent<KSP.Sim.impl.VesselBehavior>()
                 : null;
 
             // Roster-built kerbals and kerbals with no VesselBehavior above their model both fall
             // back to the active vessel's physics space, which can itself be null.
-            if (maybe == null)
+            if (behaviour == null)
             {
                 return ActivePhysicsSpace();
             }
 
             // The vessel's own parent is its physics space.
-            return maybe.transform.parent;
+            return behaviour.transform.parent;
         }
 
         /// <summary>The layer kerbal doubles are drawn on, for the editor's matching preview lights.</summary>

@@ -57,7 +57,7 @@ namespace MunShot.Posing
         /// Poses at drag start. Moves and turns always start from these rather than adding to the
         /// current pose, so snapping is absolute and error does not build up.
         /// </summary>
-        private readonly List<(IPlaceable side, Vector3 position, Quaternion rotation)> _dragStart
+        private readonly List<(IPlaceable placeable, Vector3 position, Quaternion rotation)> _dragStart
             = new List<(IPlaceable, Vector3, Quaternion)>();
 
         private Vector3 _ringCentre;
@@ -251,7 +251,7 @@ namespace MunShot.Posing
         private bool IsInShot(IPlaceable placeable)
         {
             // Session entries are matched by reference.
-            if (placeable is PhotoSession.Entry cut) return Contains(_session.Entries, cut);
+            if (placeable is PhotoSession.Entry entry) return Contains(_session.Entries, entry);
             foreach (var set in _sets)
                 if (set.Holds(placeable)) return true;
             return false;
@@ -311,7 +311,7 @@ namespace MunShot.Posing
                 return;
             }
 
-            var picked = Pick(ray, out var depth);
+            var picked = Pick(ray, out var point);
             // A press on empty space starts a box. When adding, the box keeps the existing
             // selection.
             if (picked == null)
@@ -327,15 +327,15 @@ namespace MunShot.Posing
                 // Pressing an item that is already selected keeps the group and only makes it
                 // primary, so the whole group drags.
                 if (!_moving.Contains(picked)) SelectOnly(picked); else _primary = picked;
-                if (picked is PhotoSession.Entry cut)
+                if (picked is PhotoSession.Entry entry)
                 {
-                    if (!ReferenceEquals(cut, _session.Selected))
+                    if (!ReferenceEquals(entry, _session.Selected))
                     {
-                        _session.Select(cut);
+                        _session.Select(entry);
                         // Updated here so the next Tick sees no change and does not collapse the
                         // group through SelectOnly.
-                        _lastSelected = cut;
-                        Selected?.Invoke(cut);
+                        _lastSelected = entry;
+                        Selected?.Invoke(entry);
                     }
                 }
                 else
@@ -351,8 +351,8 @@ namespace MunShot.Posing
             _bodyAction = BodyAction.Move;
             // A plane facing the camera through the hit point, so the body moves parallel to the
             // screen at the depth of the hit.
-            _dragPlane = new Plane(-camera.transform.forward, depth);
-            _dragStartPoint = depth;
+            _dragPlane = new Plane(-camera.transform.forward, point);
+            _dragStartPoint = point;
             RememberStart();
         }
 
@@ -382,9 +382,9 @@ namespace MunShot.Posing
                         if (_ringLast.sqrMagnitude > 1e-8f && here.sqrMagnitude > 1e-8f)
                             _ringAngle += Vector3.SignedAngle(_ringLast, here, normal);
                         _ringLast = here;
-                        var fineL = _fine ? FineSnapStep : SnapStep;
+                        var step = _fine ? FineSnapStep : SnapStep;
                         // Snaps to 15° steps, or 5° when fine. 22° gives 15°, or 20° when fine.
-                        var snapped = AngleSnap ? Mathf.Round(_ringAngle / fineL) * fineL : _ringAngle;
+                        var snapped = AngleSnap ? Mathf.Round(_ringAngle / step) * step : _ringAngle;
                         TurnAll(_ringCentre, Quaternion.AngleAxis(snapped, normal));
                     }
                     break;
@@ -505,7 +505,7 @@ namespace MunShot.Posing
         {
             _inBox.Clear();
             if (adding) _inBox.AddRange(_moving);
-            foreach (var look in _session.Entries) AddIfInBox(look, box, camera);
+            foreach (var entry in _session.Entries) AddIfInBox(entry, box, camera);
             foreach (var set in _sets)
                 foreach (var item in set.Placeables) AddIfInBox(item, box, camera);
             return _inBox;
@@ -544,7 +544,7 @@ namespace MunShot.Posing
             var any = false;
             foreach (var set in _sets)
                 foreach (var item in set.Placeables) any |= item.IsPlaceable;
-            foreach (var look in _session.Entries) any |= look.IsPlaceable;
+            foreach (var entry in _session.Entries) any |= entry.IsPlaceable;
             if (!any) return;
             _handlesRequested = true;
             var generation = _generation;

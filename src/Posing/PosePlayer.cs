@@ -358,9 +358,9 @@ public sealed class PosePlayer
         // The panel's own edits: turns and slides, plus the bones going back to their rest pose.
         var panelTurns = new List<(Transform, Quaternion, Quaternion)>();
         // Panel edits are resolved and re-sent on every call, unlike the held overrides.
-        foreach (var (bone, (start, end)) in Resolve(_edits?.Turns, byName, missing))
+        foreach (var (bone, (parent, own)) in Resolve(_edits?.Turns, byName, missing))
         {
-            panelTurns.Add((bone, start, end));
+            panelTurns.Add((bone, parent, own));
         }
         var panelSlides = Resolve(_edits?.Slides, byName, missing);
         var fromRest = ResolveFromRest(byName);
@@ -403,9 +403,9 @@ public sealed class PosePlayer
                 foreach (var id in _edits.FromRest)
                 {
                     if (bones.TryGetValue(id, out var transform)
-                        && KerbalRig.TryGetRest(id, out var matrix))
+                        && KerbalRig.TryGetRest(id, out var rest))
                     {
-                        pairs.Add((transform, matrix));
+                        pairs.Add((transform, rest));
                     }
                 }
             }

@@ -250,10 +250,10 @@ namespace MunShot.Tools {
                 return;
             }
 
-            if (!EvaKerbalLocator.TryFind(GameManager.Instance?.Game, out EvaKerbalLocator.Result result, out string none)) {
+            if (!EvaKerbalLocator.TryFind(GameManager.Instance?.Game, out EvaKerbalLocator.Result result, out string reason)) {
                 SetTarget(null, null, "Posing: nobody");
-                ShowStatus(none);
-                _logger.LogInfo("Pose lab: no kerbal to pose. " + none);
+                ShowStatus(reason);
+                _logger.LogInfo("Pose lab: no kerbal to pose. " + reason);
                 return;
             }
 

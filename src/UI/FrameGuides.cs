@@ -100,8 +100,8 @@ public sealed class FrameGuides
         }
 
         // The frame is fitted relative to the area, then offset by the area's origin.
-        var share = PhotoFrame.Fit(screen.width, screen.height, _shape);
-        var frame = new Rect(screen.x + share.x, screen.y + share.y, share.width, share.height);
+        var fitted = PhotoFrame.Fit(screen.width, screen.height, _shape);
+        var frame = new Rect(screen.x + fitted.x, screen.y + fitted.y, fitted.width, fitted.height);
         var painter = context.painter2D;
 
         // a shape chosen: dim the scene outside it, edges traced

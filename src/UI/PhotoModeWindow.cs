@@ -858,11 +858,11 @@ namespace MunShot.UI
 
                 Button pick = Item(name(item), item == set.Selected, () => select(item));
 
-                var remove_button = new Button(() => remove(item)) { text = "×" };
-                remove_button.AddToClassList("pm-remove");
+                var removeButton = new Button(() => remove(item)) { text = "×" };
+                removeButton.AddToClassList("pm-remove");
 
                 row.Add(pick);
-                row.Add(remove_button);
+                row.Add(removeButton);
                 list.Add(row);
             }
         }
