@@ -93,13 +93,13 @@ namespace MunShot.Posing
     /// Sets the posed bones, the turns and offsets on top of what the Animator wrote, and the bones
     /// placed at a local position.
     /// </summary>
-    public void Set(IEnumerable<(Transform Bone, Quaternion Local)> @set,
+    public void Set(IEnumerable<(Transform Bone, Quaternion Local)> set,
         IEnumerable<(Transform Bone, Quaternion Offset)> turned,
         IEnumerable<(Transform Bone, Vector3 Offset)> moved,
         IEnumerable<(Transform Bone, Vector3 Position)> placed)
     {
       _set.Clear();
-      _set.AddRange(@set);
+      _set.AddRange(set);
       _turns.Clear();
       _turns.AddRange(turned);
       _placed.Clear();
